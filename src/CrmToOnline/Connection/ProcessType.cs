@@ -1,0 +1,8 @@
+namespace CrmToOnline.Connection
+{
+    public enum ProcessType
+    {
+        Create,
+        Update
+    }
+}

@@ -1,0 +1,10 @@
+namespace CrmToOnline.Converter
+{
+    public enum DateTimeConversionRule
+    {
+        SpecificTimeZone,
+        CreatedByTimeZone,
+        OwnerTimeZone,
+        LastUpdatedByTimeZone
+    }
+}

@@ -1,0 +1,8 @@
+namespace CrmToOnline
+{
+    public enum CrmHerkunft
+    {
+        Source,
+        Target,
+    }
+}

@@ -1,0 +1,10 @@
+namespace CrmToOnline
+{
+    public enum LizenzTyp
+    {
+        None,
+        Demo,
+        Standard,
+        Enterprise
+    }
+}

@@ -1,0 +1,10 @@
+namespace CrmToOnline
+{
+    public enum ProcessStatus
+    {
+        Waiting,
+        Running,
+        Finished,
+        Error,
+    }
+}

@@ -1,0 +1,10 @@
+namespace CrmToOnline
+{
+    public enum StoppingPoint
+    {
+        Never,
+        OnErrors,
+        OnWarnings,
+        Always
+    }
+}

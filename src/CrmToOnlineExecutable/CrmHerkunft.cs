@@ -1,0 +1,8 @@
+namespace CrmToOnlineExecutable
+{
+    public enum CrmHerkunft
+    {
+        Source,
+        Target
+    }
+}

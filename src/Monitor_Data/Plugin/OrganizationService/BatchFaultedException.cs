@@ -1,0 +1,11 @@
+using System;
+
+namespace CrmToOnline.OrganizationService
+{
+    public class BatchFaultedException:Exception
+    {
+        public BatchFaultedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace CrmToOnline.UserControls {
+    public delegate void InvokeDelegate();
+}
