@@ -1,5 +1,5 @@
 using CrmToOnline.InformationEntities;
-using CrmToOnline.InformationEntities.RolePrivileges;
+using static CrmToOnline.InformationEntities.RolePrivileges;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CrmToOnline.InformationEntities;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.OrganizationService;
 
 namespace CrmToOnline

@@ -1,5 +1,4 @@
-using Crm.Tooling.Helper;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using CrmToOnline.UserControls;

@@ -3,7 +3,7 @@ using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using CrmToOnline.Processes;
-using CrmToOnline.QueryGenerator;
+using static CrmToOnline.QueryGenerator;
 using CrmToOnline.UserControls;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -18,7 +18,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static CrmToOnline.OrganizationService.ServiceProxy;
 
 namespace CrmToOnline
 {

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
-using CrmToOnline.Processes.StringLengthCheck;
+using static CrmToOnline.Processes.StringLengthCheck;
 using CrmToOnline.UserControls;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;

@@ -1,8 +1,7 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
-using CrmToOnline.Logic;
 using CrmToOnline.OrganizationService;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;

@@ -9,7 +9,6 @@ using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using CrmToOnline.Properties;
-using Donaubauer.Licensing;
 using Microsoft.Xrm.Sdk;
 
 namespace CrmToOnline

@@ -6,10 +6,10 @@ namespace CrmToOnline
     using System.Reflection;
     using System.Threading.Tasks;
     using System.Windows.Forms;
-    using Config;
+    using static CrmToOnline.Config;
     using InformationEntities;
     using OrganizationService;
-    using Statistics;
+    using static CrmToOnline.Statistics;
     using UserControls;
 
     public sealed partial class MainForm : Form

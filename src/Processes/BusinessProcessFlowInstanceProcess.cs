@@ -1,9 +1,9 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
-using CrmToOnline.Statistics;
+using static CrmToOnline.Statistics;
 using CrmToOnline.UserControls;
 using Microsoft.Xrm.Sdk;
 using System;

@@ -1,16 +1,11 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.InformationEntities;
-using CrmToOnline.OrganizationRequestExtensionMethods;
 using CrmToOnline.OrganizationService;
-using CrmToOnline.PluginMessageDecisionMethods;
 using CrmToOnline.UserControls;
-using CrmToOnline.UserDecisionMethods.PluginStep;
-using CrmToOnline.XmlSchema;
-using MetadataIntegration.ExcludeMetadataIntegrationAttribute;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
-using Statistics;
+using static CrmToOnline.Statistics;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,10 +1,8 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
-using CrmToOnline.Faults;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using CrmToOnline.UserControls;
-using Donaubauer.Licensing;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;

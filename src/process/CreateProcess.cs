@@ -1,4 +1,4 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.UserControls;
 using CrmToOnline.OrganizationService;

@@ -1,4 +1,3 @@
-using CrmToOnline.Shared;
 using CrmToOnline.UserControls;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;

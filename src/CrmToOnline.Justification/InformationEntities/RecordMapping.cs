@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using JetBrains.Annotations;
 using Microsoft.VisualStudio.Threading;

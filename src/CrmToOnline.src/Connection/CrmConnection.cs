@@ -3,16 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using QueryGenerator;
+using static CrmToOnline.QueryGenerator;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using CrmToOnline.UserControls;
-using Configuration = CrmToOnline.Config.Configuration;
 
 namespace CrmToOnline.Connection
 {

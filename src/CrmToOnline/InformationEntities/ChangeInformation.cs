@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Xrm.Sdk;
-using Config;
+using static CrmToOnline.Config;
 
 namespace CrmToOnline.InformationEntities
 {

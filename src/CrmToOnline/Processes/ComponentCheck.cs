@@ -95,7 +95,7 @@ namespace CrmToOnline.Processes
             var roles = await _targetConnection.RetrieveRecords(
                     queryType: QueryType.QueryCustomQuery
                     , customEntityName: "role"
-                    , customGuids: new[] { Config.CrmToOnline.CrmToOnlineRoleGuid });
+                    , customGuids: new[] { Config.CrmToOnlineRoleGuid });
             if (!roles.Any())
             {
                 EntityProgressTracker.Alert("CTO Role missing.");

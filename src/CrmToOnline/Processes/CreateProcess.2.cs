@@ -1,6 +1,6 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
-using CrmToOnline.Counter;
+using static CrmToOnline.Counter;
 using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;

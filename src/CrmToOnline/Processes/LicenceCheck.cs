@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using CrmToOnline.Connection;
 using CrmToOnline.UserControls;
-using static CrmToOnline.LicenceManager.Licence;
 
 namespace CrmToOnline.Processes
 {
@@ -25,7 +24,7 @@ namespace CrmToOnline.Processes
             EntityProgressTracker.Status = ProcessStatus.Running;
             _tracker.Status = ProcessStatus.Running;
 
-            var licenceStatus = await ValidateLicenceKey(_targetConnection);
+            var licenceStatus = await LicenceManager.Licence.ValidateLicenceKey(_targetConnection);
             _tracker.IncrementCurrent();
 
             foreach (var message in licenceStatus)
@@ -35,7 +34,7 @@ namespace CrmToOnline.Processes
                 Tracing.Trace("End - " + message, 1, TracingCategory.Timing, Name);
             }
 
-            if (Type == LizenzTyp.Demo)
+            if (LicenceManager.Licence.Type == LizenzTyp.Demo)
             {
                 Tracing.Trace("Demo mode active", 1, TracingCategory.Timing, Name);
                 EntityProgressTracker.Alert("Demo Modus aktiv.");

@@ -1,12 +1,12 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
-using CrmToOnline.Statistics;
+using static CrmToOnline.Statistics;
 using CrmToOnline.UserControls;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
-using QueryGenerator;
+using static CrmToOnline.QueryGenerator;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 #region Imports
 
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.OrganizationService;
 using System;

@@ -1,7 +1,5 @@
-using CrmToOnline.Communication.ApplicationInsights;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
-using CrmToOnline.Constants;
 using CrmToOnline.Converter;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
@@ -63,7 +61,7 @@ namespace CrmToOnline.Processes
             Dictionary<EntityReference, (int, decimal)> parentEntitlementInfo = new Dictionary<EntityReference, (int, decimal)>();
             var contractDates = new Dictionary<Guid, (DateTime, DateTime)>();
             var contractStatuses = new Dictionary<Guid, int>();
-            ILookup<EntityReference, EntityReference> goalParentLookup = Config.Config.EmptyLookup<EntityReference, EntityReference>.Instance;
+            ILookup<EntityReference, EntityReference> goalParentLookup = Config.EmptyLookup<EntityReference, EntityReference>.Instance;
             decimal maxRemainingTerms = 100000000000;
 
             switch (_targetEntityName)
@@ -86,13 +84,13 @@ namespace CrmToOnline.Processes
 
                     Tracing.Trace("Checking contact and accounts", 1, TracingCategory.Controllflow, logGuid);
 
-                    string primarycontactidAttributeName = Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "primarycontactid");
+                    string primarycontactidAttributeName = Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "primarycontactid");
 
                     var contactReferences = new List<Guid>();
 
                     foreach (Entity record in sourceRecords.Where(@record => @record.Contains(primarycontactidAttributeName) && @record.GetAttributeValue<EntityReference>(primarycontactidAttributeName) != null))
                     {
-                        var targetReference = await Config.Config.Configuration.MapEntityReference(record.GetAttributeValue<EntityReference>(primarycontactidAttributeName), true);
+                        var targetReference = await Config.Configuration.MapEntityReference(record.GetAttributeValue<EntityReference>(primarycontactidAttributeName), true);
 
                         if (targetReference == null)
                         {
@@ -136,13 +134,13 @@ namespace CrmToOnline.Processes
 
                 case "contract":
                     var customerAttributeName =
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "customerid");
 
                     Tracing.Trace("customerAttributeName", 1, TracingCategory.Values, logGuid, customerAttributeName);
 
                     var billToCustomerAttributeName =
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "billingcustomerid");
 
                     Tracing.Trace("billToCustomerAttributeName", 1, TracingCategory.Values,
@@ -154,7 +152,7 @@ namespace CrmToOnline.Processes
                         @record.Contains(customerAttributeName) &&
                         @record.GetAttributeValue<EntityReference>(customerAttributeName) != null))
                     {
-                        var customerReference = await Config.Config.Configuration.MapEntityReference(
+                        var customerReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(customerAttributeName), true);
 
                         if (customerReference == null)
@@ -173,7 +171,7 @@ namespace CrmToOnline.Processes
                         @record.Contains(billToCustomerAttributeName) &&
                         @record.GetAttributeValue<EntityReference>(billToCustomerAttributeName) != null))
                     {
-                        var billToCustomerReference = await Config.Config.Configuration.MapEntityReference(
+                        var billToCustomerReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(billToCustomerAttributeName), true);
 
                         if (billToCustomerReference == null)
@@ -213,7 +211,7 @@ namespace CrmToOnline.Processes
 
                 case "contractdetail":
                     var contractAttribute =
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "contractid");
 
                     Tracing.Trace("contractAttribute", 1, TracingCategory.Values, logGuid, contractAttribute);
@@ -224,7 +222,7 @@ namespace CrmToOnline.Processes
                         @record.Contains(contractAttribute) &&
                         @record.GetAttributeValue<EntityReference>(contractAttribute) != null))
                     {
-                        var contractReference = await Config.Config.Configuration.MapEntityReference(
+                        var contractReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(contractAttribute), true);
 
                         if (contractReference == null)
@@ -284,10 +282,10 @@ namespace CrmToOnline.Processes
                     //check for ispricelocked and statecode
                     string[] parentLookupAttributes =
                         {
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "quoteid"),
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "salesorderid"),
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "invoiceid"),
-                        Config.Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "opportunityid"),
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "quoteid"),
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "salesorderid"),
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "invoiceid"),
+                        Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "opportunityid"),
                     };
 
                     var targetParentReferences = new List<EntityReference>();
@@ -310,7 +308,7 @@ namespace CrmToOnline.Processes
                                 continue;
                             }
 
-                            var targetParentReference = await Config.Config.Configuration.MapEntityReference(parentReference, true);
+                            var targetParentReference = await Config.Configuration.MapEntityReference(parentReference, true);
 
                             if (targetParentReference == null)
                             {
@@ -411,7 +409,7 @@ namespace CrmToOnline.Processes
                             continue;
                         }
 
-                        var targetMetricReference = await Config.Config.Configuration.MapEntityReference(metricReference, true);
+                        var targetMetricReference = await Config.Configuration.MapEntityReference(metricReference, true);
 
                         if (targetMetricReference == null)
                         {
@@ -1150,7 +1148,7 @@ namespace CrmToOnline.Processes
                             }
                             break;
                     }
-                    if (Config.Config.Configuration.TruncateStrings)
+                    if (Config.Configuration.TruncateStrings)
                     {
                         //cut off long strings to prevent errors due to length breach
                         foreach (var item in targetEntityMetadata.Attributes)

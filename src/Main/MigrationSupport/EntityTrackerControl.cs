@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Properties;
 
 namespace CrmToOnline.UserControls

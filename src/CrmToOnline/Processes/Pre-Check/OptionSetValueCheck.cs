@@ -1,4 +1,4 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.UserControls;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;

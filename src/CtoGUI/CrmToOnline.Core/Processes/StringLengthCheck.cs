@@ -5,7 +5,7 @@ namespace CrmToOnline.Processes
     using System.Linq;
     using System.Text;
     using System.Threading.Tasks;
-    using Config;
+    using static CrmToOnline.Config;
     using Connection;
     using InformationEntities;
     using Microsoft.Xrm.Sdk;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 
 namespace CrmToOnline.UserControls
 {

@@ -7,10 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CrmToOnline.Migration;
-using QueryGenerator;
+using static CrmToOnline.QueryGenerator;
 using Microsoft.Xrm.Sdk.Query;
-using CrmToOnline.Helper.Metadata;
 
 namespace CrmToOnline.Processes
 {
