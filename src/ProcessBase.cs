@@ -104,6 +104,8 @@ namespace CrmToOnline
 
         public virtual string Name { get; }
 
+        protected const string TraceStart = "Start", TraceEnd = "End";
+
         protected CtoStage Stage;
         protected CsvTracing Tracing;
 

@@ -191,6 +191,16 @@ namespace CrmToOnline
             Trace(message, traceLevel, tracingCategories, memberName, correlationId, data != null ? new[] { data } : new object[] { });
         }
 
+        public void Trace(string message, int traceLevel, TracingCategory tracingCategories)
+        {
+            Trace(message, traceLevel, tracingCategories, _applicationName);
+        }
+
+        public void Trace(object data, [CallerMemberName] string memberName = null)
+        {
+            Trace(data as string, 5, TracingCategory.Values, _applicationName, data is string ? null : data, memberName);
+        }
+
         private static string CsvFormat(char seperator, char delimiter, params string[] values)
         {
             var result = new StringBuilder();

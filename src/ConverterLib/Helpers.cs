@@ -373,7 +373,7 @@ namespace CrmToOnline
             return entity1CreateOrder < enitity2CreateOrder ? entity1CreateOrder : enitity2CreateOrder;
         }
 
-        public static async Task<List<(EntityInformation sourceEntityInformation, EntityInformation targetEntityInformation)>> GetEntitiesToProcess(SourceCrmConnection sourceCrm, CsvTracing tracing)
+        public static async Task<List<(EntityInformation sourceInformation, EntityInformation targetInformation)>> GetEntitiesToProcess(SourceCrmConnection sourceCrm, CsvTracing tracing)
         {
             var sourceCrmVersion = (await sourceCrm.GetCrmVersion()).Major;
             var configuredEntities = EntityInformationCollection.Source

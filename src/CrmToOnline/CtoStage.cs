@@ -11,6 +11,7 @@ namespace CrmToOnline
         Bpf,
         Close,
         Finish,
-        Completed
+        Completed,
+        None
     }
 }

@@ -119,7 +119,7 @@ namespace CrmToOnline
 
                 Type = LizenzTyp.Standard;
 
-                if ((await _connection.RetrieveRecords(QueryType.User)).Count > Users)
+                if ((await _connection.RetrieveRecords(QueryType.UserCount)).Count > Users)
                 {
                     if (Users == 0)
                     {

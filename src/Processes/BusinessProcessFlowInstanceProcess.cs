@@ -187,7 +187,7 @@ namespace CrmToOnline.Processes
 
                 Tracing.Trace(nameof(getFromTargetIds), 1, TracingCategory.Values, correlationId, getFromTargetIds);
 
-                var getTargetWithIds = _target.RetrieveRecords(QueryType.BpfInstances, _targetBpfInfo.BpfEntityName, _getTargetTracker, new RetryExecutionHandler(HandleRetryExecution), null, ids: getFromTargetIds);
+                var getTargetWithIds = _target.RetrieveRecords(QueryType.BpfInstances, _targetBpfInfo.BpfEntityName, _getTargetTracker, new RetryExecutionHandler(HandleRetryExecution), null, recordIds: getFromTargetIds);
 
                 List<Guid> getFromSourceIds = new List<Guid>();
                 foreach (var targetRecord in targetEntityCollection)
@@ -201,7 +201,7 @@ namespace CrmToOnline.Processes
 
                 Tracing.Trace(nameof(getFromSourceIds), 1, TracingCategory.Values, correlationId, getFromSourceIds);
 
-                var getSourceWithIds = _source.RetrieveRecords(QueryType.BpfInstances, _sourceBpfInfo.BpfEntityName, _getSourceTracker, new RetryExecutionHandler(HandleRetryExecution), ids: getFromSourceIds);
+                var getSourceWithIds = _source.RetrieveRecords(QueryType.BpfInstances, _sourceBpfInfo.BpfEntityName, _getSourceTracker, new RetryExecutionHandler(HandleRetryExecution), recordIds: getFromSourceIds);
 
                 List<Entity> mappedSourceRecords = (await getSourceWithIds).AddToChangeInformation(_source);
                 Tracing.Trace(nameof(mappedSourceRecords), 1, TracingCategory.Values, correlationId, mappedSourceRecords);

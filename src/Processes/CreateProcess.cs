@@ -109,9 +109,9 @@ namespace CrmToOnline.Processes
             EntityProgressTracker = new EntityProgressTracker(trackerName, _getSourceTracker, _getTargetTracker, _compareTracker, _createTracker);
 
             var batchCompletedFactory = new BatchCompletedHandlerFactory(Tracing, correlationId);
-            _batcher = new BatchHandler(stage: Stage, joinWith: "Create " + (name ?? (sourceEntityName != targetEntityName ? sourceEntityName + "-" + targetEntityName : sourceEntityName)),
-						  targetCrmConnection: _target,
-                          retryExecutionHandler: HandleRetryExecution);
+            _batcher = new BatchHandler(stage: Stage, handlerName: "Create " + (name ?? (sourceEntityName != targetEntityName ? sourceEntityName + "-" + targetEntityName : sourceEntityName)),
+						  connection: _target,
+                          retryHandler: HandleRetryExecution);
 			_batcher.BatchCompleted += batchCompletedFactory.GetTrackerHandler(_createTracker, _targetEntityName, "Create");
             _batcher.BatchCompleted += batchCompletedFactory.GetStatisticsHandler(_targetEntityName, "Create");
             _batcher.BatchCompleted += batchCompletedFactory.GetErrorHandler(EntityProgressTracker, _targetEntityName, "RecordNotCreated");

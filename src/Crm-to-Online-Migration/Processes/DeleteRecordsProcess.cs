@@ -94,7 +94,7 @@ namespace CrmToOnline.Processes
                 _getSourceTracker.Total = countSource.Value;
             }
 
-            var deleteRecords = await _source.RetrieveRecords(QueryType.DeleteRecord, progressTracker: _getSourceTracker, retryHandler: HandleRetryExecution, lastUpdate: lastValue);
+            var deleteRecords = await _source.RetrieveRecords(QueryType.DeleteRecord, tracker: _getSourceTracker, handler: HandleRetryExecution, lastUpdate: lastValue);
 
             // Check against Mapping and target environment
 
@@ -167,7 +167,7 @@ namespace CrmToOnline.Processes
                                                                             .Distinct()
                                                                             .ToList();
 
-                            var defaultStatusCode = await _target.GetDefaultStatusCode(deleteEntityName, (int)OpportunityState.Open);
+                            var defaultStatusCode = await _target.GetDefaultStatusCode(deleteEntityName, 0);
 
                             foreach (var inactiveParent in inactiveParents)
                             {

@@ -50,7 +50,7 @@ namespace CrmToOnline.Processes
 
             var batchCompletedHandlerFactory = new BatchCompletedHandlerFactory(Tracing, "Disable Automation");
 
-            _batcher = new BatchHandler(Stage,"Disable Automation", _targetConnection, HandleRetryExecution, blockSize: 50);
+            _batcher = new BatchHandler(Stage,"Disable Automation", _targetConnection, HandleRetryExecution, batchSize: 50);
             _batcher.BatchCompleted += batchCompletedHandlerFactory.GetTrackerHandler(_disablePlugInStepsTracker, "sdkmessageprocessingstep");
             _batcher.BatchCompleted += batchCompletedHandlerFactory.GetErrorHandler(EntityProgressTracker);
 
@@ -70,7 +70,7 @@ namespace CrmToOnline.Processes
             EntityProgressTracker.Status = ProcessStatus.Running;
 
             // Load Saved Information
-            var automationPath = Path.Combine(ConfigurationFolder.Path, PlugInStepsFileName);
+            var automationPath = Path.Combine(Config.ConfigFolderPath, PlugInStepsFileName);
             Tracing.Trace(nameof(automationPath), 1, TracingCategory.Values, Name, automationPath);
 
             if (File.Exists(automationPath))
@@ -102,7 +102,7 @@ namespace CrmToOnline.Processes
             {
                 // Get Active Plugin steps
                 _getPlugInStepsTracker.Status = ProcessStatus.Running;
-                var activeSteps = await _targetConnection.RetrieveRecords(QueryType.ActivePlugInSteps, progressTracker: _getPlugInStepsTracker);
+                var activeSteps = await _targetConnection.RetrieveRecords(QueryType.ActivePlugInSteps, tracker: _getPlugInStepsTracker);
                 Tracing.Trace(nameof(activeSteps), 1, TracingCategory.Values, Name, activeSteps);
                 _getPlugInStepsTracker.Total = activeSteps.Count;
 
@@ -182,7 +182,7 @@ namespace CrmToOnline.Processes
                 // Remove Saved Information if there is a problem..
                 if (File.Exists(automationPath))
                 {
-                    File.Move(automationPath, Path.Combine(ConfigurationFolder.Path, $@"{PlugInStepsFileName}.backup_{DateTime.Now:yyyyMMddHHmmss}"));
+                    File.Move(automationPath, Path.Combine(Config.ConfigFolderPath, $@"{PlugInStepsFileName}.backup_{DateTime.Now:yyyyMMddHHmmss}"));
                 }
 
                 throw;

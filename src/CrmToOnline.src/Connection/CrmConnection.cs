@@ -179,7 +179,7 @@ namespace CrmToOnline.Connection
         /// </summary>
         /// <param name="metadata">The relationship metadata for which to create the fetch.</param>
         /// <param name="modifiedon">The date since when the relationship should be modified</param>
-        public async Task<QueryExpression> CreateFetchForRelationship(ManyToManyRelationshipMetadata metadata, DateTime? modifiedon)
+        public async Task<QueryExpression> CreateFetchForRelationship(ManyToManyRelationshipMetadata metadata, DateTime? modifiedon = null)
         {
             var correlationId = _name ?? "";
             Tracing.Trace("Start", 3, TracingCategory.Timing, correlationId);
@@ -495,7 +495,7 @@ namespace CrmToOnline.Connection
         /// </param>
         /// <param name="errorCount">The number of previously faild tries</param>
         /// <returns>The result of the executed query</returns>
-        public async Task<EntityCollection> ExecuteRetrieveMultiple(QueryBase queryExpression, RetryExecutionHandler handler, int errorCount = 0)
+        public async Task<EntityCollection> ExecuteRetrieveMultiple(QueryBase queryExpression, RetryExecutionHandler handler = null, int errorCount = 0)
         {
             var correlationId = _name ?? "";
             Tracing.Trace("Start", 3, TracingCategory.Timing, correlationId);

@@ -82,7 +82,7 @@ namespace CrmToOnline.Converter
             }
         }
 
-        public static Task<object> ConvertAttribute(Entity sourceRecord, string targetEntityName, string sourceAttributeName, ConverterContext context, CsvTracing tracing)
+        public static Task<object> ConvertAttribute(Entity sourceRecord, string targetEntityName, string sourceAttributeName, ConverterContext context, CsvTracing tracing = null)
         {
             object sourceValue = null;
             if (sourceRecord.Contains(sourceAttributeName))

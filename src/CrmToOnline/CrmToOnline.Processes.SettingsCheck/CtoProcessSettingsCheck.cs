@@ -48,8 +48,8 @@ namespace CrmToOnline.Processes
 			var getSourceSettings = _sourceConnection.ExecuteRetrieveMultiple(new QueryExpression("organization") { ColumnSet = new ColumnSet(true) });
 			var getTargetSettings = _targetConnection.ExecuteRetrieveMultiple(new QueryExpression("organization") { ColumnSet = new ColumnSet(true) });
 
-			var getSourceCallingUsers = _sourceConnection.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.UserSettings), callingUserIds: Config.Configuration.SourceCredentials.Credentials.Select(item => item.UserId));
-			var getTargetCallingUsers = _targetConnection.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.UserSettings), callingUserIds: Config.Configuration.TargetCredentials.Credentials.Select(item => item.UserId));
+			var getSourceCallingUsers = _sourceConnection.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.UserSettings), recordIds: Config.Configuration.SourceCredentials.Credentials.Select(item => item.UserId));
+			var getTargetCallingUsers = _targetConnection.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.UserSettings), recordIds: Config.Configuration.TargetCredentials.Credentials.Select(item => item.UserId));
 
 
 			await Task.WhenAll(getSourceSettings, getTargetSettings);

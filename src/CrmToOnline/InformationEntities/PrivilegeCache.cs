@@ -35,7 +35,7 @@ namespace CrmToOnline.InformationEntities
                 }
             }
 
-            var privilege = (await _connection.RetrieveRecords(QueryType.Temporary, "privilege", null, null, null, new[] { privilegeId }))
+            var privilege = (await _connection.RetrieveRecords(QueryType.Privileges, "privilege", null, null, null, new[] { privilegeId }))
                 .FirstOrDefault();
             if (privilege == null)
             {

@@ -93,9 +93,9 @@ namespace CrmToOnline.Processes
             _componentCheckTracker.IncrementCurrent();
             
             var roles = await _targetConnection.RetrieveRecords(
-                    queryType: QueryType.QueryCustomQuery
-                    , customEntityName: "role"
-                    , customGuids: new[] { Config.CrmToOnlineRoleGuid });
+                    queryType: QueryType.All
+                    , entityName: "role"
+                    , recordIds: new[] { Config.CrmToOnlineRoleGuid });
             if (!roles.Any())
             {
                 EntityProgressTracker.Alert("CTO Role missing.");

@@ -375,7 +375,7 @@ namespace CrmToOnline.Processes
 			_configurationCheckTracker.IncrementCurrent();
 
 			Tracing.Trace("ActivePlugInSteps", 1, TracingCategory.Timing, "ConfigurationCheck");
-			var plugInSteps = (await _targetConnection.RetrieveRecords(QueryType.Fetch, "sdkmessageprocessingstep", null, null, null, Config.Configuration.ActivePlugInSteps)).Select(record => record.Id).ToList();
+			var plugInSteps = (await _targetConnection.RetrieveRecords(QueryType.All, "sdkmessageprocessingstep", null, null, null, Config.Configuration.ActivePlugInSteps)).Select(record => record.Id).ToList();
 			foreach (var plugInStepId in Config.Configuration.ActivePlugInSteps)
 			{
 				if (plugInSteps.Contains(plugInStepId))
@@ -393,7 +393,7 @@ namespace CrmToOnline.Processes
 			_configurationCheckTracker.IncrementCurrent();
 
 			Tracing.Trace("ActiveWorkflows", 1, TracingCategory.Timing, "ConfigurationCheck");
-			var workflows = (await _targetConnection.RetrieveRecords(QueryType.Fetch, "workflow", null, null, null, Config.Configuration.ActiveWorkflows)).Select(record => record.Id).ToList();
+			var workflows = (await _targetConnection.RetrieveRecords(QueryType.All, "workflow", null, null, null, Config.Configuration.ActiveWorkflows)).Select(record => record.Id).ToList();
 			foreach (var workflowId in Config.Configuration.ActiveWorkflows)
 			{
 				if (workflows.Contains(workflowId))

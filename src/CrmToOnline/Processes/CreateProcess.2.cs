@@ -155,7 +155,7 @@ namespace CrmToOnline.Processes
 			_compareTracker.Total = sourceRecords.Count;
 			foreach (var mapping in RecordMappingDefinition.GetMappingDefinition(_sourceEntityName))
 			{
-				Dictionary<object, Entity> targetMatchingRecords = mapping.IndexGenerator(targetEntityCollection, _target);
+				Dictionary<object, EntityReference> targetMatchingRecords = mapping.IndexGenerator(targetEntityCollection, _target);
 				foreach (Entity matchingRecord in sourceRecords.Where(mapping.RecordSelector))
 				{
 					if (!(await RecordMappingCollection.Mapping.Contains(matchingRecord.ToEntityReference())))
@@ -270,7 +270,7 @@ namespace CrmToOnline.Processes
 				List<Guid> productIds = (from @record in sourceEntityCollection
 					where @record.Contains("productid")
 					select @record.GetAttributeValue<EntityReference>("productid").Id).Distinct().ToList();
-				List<Entity> targetProducts = await ((CrmConnection)_target).RetrieveRecords(QueryType.ProductStatus, null, null, null, null, productIds);
+				List<Entity> targetProducts = await ((CrmConnection)_target).RetrieveRecords(QueryType.ProductState, null, null, null, null, productIds);
 				_productStatus = targetProducts.ToDictionary((Entity @record) => @record.Id, (Entity @record) => @record.GetAttributeValue<OptionSetValue>("statuscode").Value);
 				if (_productStatus.Values.Any((int status) => status != 0))
 				{
@@ -472,7 +472,7 @@ namespace CrmToOnline.Processes
 				List<Guid> emailIds = recordsToCreate.Where((Entity @record) => @record.Contains("objectid") && @record.GetAttributeValue<string>("objecttypecode") == "email").Select((Entity @record) => @record.GetAttributeValue<EntityReference>("objectid").Id).Distinct()
 					.ToList();
 				List<Guid> targetUnknown = new List<Guid>();
-				Dictionary<Guid, ChangeInformation> targetEmails = _target.ChangeInformation["email"];
+				ChangeInformationCollection targetEmails = _target.ChangeInformation["email"];
 				foreach (Guid emailId in emailIds)
 				{
 					if (targetEmails.TryGetValue(emailId, out var changeInformation) && changeInformation.Status != null)
@@ -492,7 +492,7 @@ namespace CrmToOnline.Processes
 				break;
 			}
 			}
-			string[] systemRequiredAttributeNames = Helpers.GetSystemRequiredAttributeNames(sourceMetadata, targetMetadata);
+			string[] systemRequiredAttributeNames = Helpers.GetSystemRequiredAttributeNames(sourceMetadata, targetMetadata).ToArray();
 			Tracing.Trace("targetSystemRequiredAttributes", 1, TracingCategory.Values, key, systemRequiredAttributeNames, "CreateEntity");
 			_usedSteps = await Task.WhenAll(plugInSteps);
 			Tracing.Trace("_usedSteps", 1, TracingCategory.Values, key, _usedSteps, "CreateEntity");

@@ -85,7 +85,7 @@ namespace CrmToOnline.Processes
             }
             _getUserTargetTracker.IncrementCurrent();
 
-            if (Configuration.FallBackUser != Guid.Empty && !(await _targetConnection.RetrieveRecords(QueryType.Users, "systemuser", null, null, null, new[]{Configuration.FallBackUser})).Any())
+            if (Configuration.FallBackUser != Guid.Empty && !(await _targetConnection.RetrieveRecords(QueryType.All, "systemuser", null, null, null, new[]{Configuration.FallBackUser})).Any())
             {
                 var alertText = $"The Fallback User({Configuration.FallBackUser}) was not found in target CRM.";
                 Tracing.Trace(alertText, 2, TracingCategory.Error, nameof(UserMappingCheck), null, nameof(Process));
@@ -241,7 +241,7 @@ namespace CrmToOnline.Processes
 
             var admins = (
                 await connection
-                    .RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AdminUsers), userIds: users)).Select(record => record.Id).ToList();
+                    .RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AdminUsers), recordIds: users)).Select(record => record.Id).ToList();
 
             var nonAdminUsers = new List<EntityReference>();
 

@@ -4,7 +4,7 @@ using System.Linq;
 using CrmToOnline.InformationEntities;
 using Microsoft.Xrm.Sdk;
 
-namespace CrmToOnline.ServerCalls
+namespace CrmToOnline.OrganizationService
 {
     public class BatchCompletedHandlerFactory
     {
@@ -116,8 +116,8 @@ namespace CrmToOnline.ServerCalls
                 }
                 foreach (var item in faults)
                 {
-                    _entityTracker.Alert(item.ToString(true, false));
-                    _tracing.Trace(item.ToString(true, true), 3, TracingCategory.Error, $"{_correlationId}_{item.ItemReference.Id}", null, "ErrorHandler");
+                    _entityTracker.Alert(item.ToString(true, false).Result);
+                    _tracing.Trace(item.ToString(true, true).Result, 3, TracingCategory.Error, $"{_correlationId}_{item.ItemReference.Id}", null, "ErrorHandler");
                     ErrorLog.AddError(item);
                 }
                 _tracing.Trace("End", 2, TracingCategory.Timing, _correlationId, null, "ErrorHandler");
@@ -146,9 +146,9 @@ namespace CrmToOnline.ServerCalls
             }
         }
 
-        public BatchHandler.BatchCompletedHandler GetTrackerHandler(ProgressTracker tracker, string entityName = null, params string[] requestnames)
+        public BatchHandler.BatchCompletedHandler GetTrackerHandler(ProgressTracker tracker, string entityName = null, params string[] requestNames)
         {
-            var counterFunction = CounterFactory.GetCountintFunction(entityName, requestnames);
+            var counterFunction = CounterFactory.GetCountintFunction(entityName, requestNames);
             var batchCompletedHandlerFactory = new BatchCompletedHandlerBase(_tracing, _correlationId, tracker, counterFunction);
             return new BatchHandler.BatchCompletedHandler(batchCompletedHandlerFactory.TrackerHandler);
         }

@@ -133,10 +133,10 @@ namespace CrmToOnline.Processes
                 var sourceOwner = sourceInfo.ExtendedAttributes["ownerid"] as EntityReference;
 
                 EntityReference targetOwner =
-                    await RecordMappingCollection.Mapping.Map(sourceOwner, doSourceCheck: true);
+                    await RecordMappingCollection.Mapping.Map(sourceOwner, fallBackToCallingUser: true);
 
                 var mappedSourceReference =
-                    await RecordMappingCollection.Mapping.Map(sourceInfo.ItemReference, doSourceCheck: true);
+                    await RecordMappingCollection.Mapping.Map(sourceInfo.ItemReference, fallBackToCallingUser: true);
 
                 if (mappedSourceReference != null && targetOwners.TryGetValue(mappedSourceReference.Id, out EntityReference mappedOwner))
                 {

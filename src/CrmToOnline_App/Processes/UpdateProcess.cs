@@ -38,7 +38,7 @@ namespace CrmToOnline.Processes
                 sourceQuery,
                 null,
                 HandleRetryExecution,
-                modifiedOn: null,
+                lastUpdate: null,
                 referencePartition.Select(cr =>
                     cr.Item1.Id) //file guids as fallback for modifiedon query, if source has no modifiedon attribute
             );
@@ -101,7 +101,7 @@ namespace CrmToOnline.Processes
                     }
 
                     var contactAccountRecords = await _target.RetrieveRecords(
-                        QueryType.AccountFromContact,
+                        QueryType.ContactAccount,
                         null,
                         null,
                         null,

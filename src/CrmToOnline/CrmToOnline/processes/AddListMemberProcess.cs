@@ -69,7 +69,7 @@ namespace CrmToOnline.Processes
                     await _source.CreateFetchForRelationship(_listMembers),
                     _getSourceTracker,
                     HandleRetryExecution,
-                    ifModifiedSince: lastModifiedOn
+                    lastUpdate: lastModifiedOn
                 ).ContinueWith(task =>
                 {
                     var res = new RelationshipInformationCollection(task.Result, _listMembers);
@@ -86,7 +86,7 @@ namespace CrmToOnline.Processes
                     await _target.CreateFetchForRelationship(_listMembers),
                     _getTargetTracker,
                     HandleRetryExecution,
-                    ifModifiedSince: lastModifiedOn
+                    lastUpdate: lastModifiedOn
                 ).ContinueWith(task =>
                 {
                     var res = new RelationshipInformationCollection(task.Result, _listMembers);

@@ -56,7 +56,7 @@ namespace CrmToOnline.Processes
             var entityName = EntityInformationCollection.GetDisplayName(_close.KeyEntity);
             EntityProgressTracker = new EntityProgressTracker($"{entityName} [{_close.KeyEntity}] - Update Resolutions", _getSourceTracker, _getTargetTracker, _compareCloseTracker, _setCloseTracker);
             var batchcCompletedHandlerFactory = new BatchCompletedHandlerFactory(Tracing, correlationId);
-            _closeBatcher = new BatchHandler(Stage, $"Update of Resolutions {_close.Close}s", target, HandleRetryExecution, trackingSkip: null, trackingCount: null);
+            _closeBatcher = new BatchHandler(Stage, $"Update of Resolutions {_close.Close}s", target, HandleRetryExecution, batchSize: null, maxTaskCount: null);
             _closeBatcher.BatchCompleted += batchcCompletedHandlerFactory.GetTrackerHandler(_setCloseTracker);
             _closeBatcher.BatchCompleted += batchcCompletedHandlerFactory.GetErrorHandler(EntityProgressTracker);
             Tracing.Trace("End", 1, TracingCategory.Timing, correlationId);

@@ -91,7 +91,7 @@ namespace CrmToOnline.Processes
                         });
                     }
 
-                    var valueProblemRecords = await _sourceConnection.RetrieveRecords(valueCheckQuery, retryHandler: HandleRetryExecution);
+                    var valueProblemRecords = await _sourceConnection.RetrieveRecords(valueCheckQuery, handler: HandleRetryExecution);
 
                     foreach (var valueProblemRecord in valueProblemRecords)
                     {
@@ -143,7 +143,7 @@ namespace CrmToOnline.Processes
                             });
                         }
 
-                        var statusProblemRecords = await _sourceConnection.RetrieveRecords(statusCheckQuery, retryHandler: HandleRetryExecution);
+                        var statusProblemRecords = await _sourceConnection.RetrieveRecords(statusCheckQuery, handler: HandleRetryExecution);
                         foreach (var statusProblemRecord in statusProblemRecords)
                         {
                             if (!statusProblemRecord.Contains("statuscode") || !statusProblemRecord.Contains("statecode")) continue;

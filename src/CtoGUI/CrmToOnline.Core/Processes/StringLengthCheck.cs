@@ -29,7 +29,7 @@ namespace CrmToOnline.Processes
         private StoppingPoint _result = StoppingPoint.Always;
 
 
-        public StringLengthCheck(SourceCrmConnection sourceConnection, TargetCrmConnection targetConnection) : base(CtoStage.PreCheck)
+        public StringLengthCheck(SourceCrmConnection sourceConnection, TargetCrmConnection targetConnection) : base(CtoStage.PreCheck, nameof(StringLengthCheck))
         {
             _sourceConnection = sourceConnection;
             _targetConnection = targetConnection;
@@ -37,7 +37,7 @@ namespace CrmToOnline.Processes
             Tracing.Trace("Start", 1, TracingCategory.Timing, Name, null, ".ctor");
 
             EntityProgressTracker = new EntityProgressTracker("Text Values", null, null, _entitiesTracker);
-            _batchHandler = new BatchHandler(Stage: Stage, logPrefix: "", connection: _sourceConnection, retryExecutionHandler: HandleRetryExecution);
+            _batchHandler = new BatchHandler(stage: Stage, handlerName: "", connection: _sourceConnection, retryHandler: HandleRetryExecution);
             var batchCompletedHandlerFactory = new BatchCompletedHandlerFactory(Tracing, Name);
             _batchHandler.BatchCompleted += batchCompletedHandlerFactory.GetErrorHandler(EntityProgressTracker);
             _batchHandler.BatchCompleted += batchCompletedHandlerFactory.GetTrackerHandler(_entitiesTracker);

@@ -46,7 +46,7 @@ namespace CrmToOnline.UserControls
             int enumValue = (int)categorie;
             for (int i = 0; i < TracingCategoriesListBox.Items.Count; i++)
             {
-                if (enumValue % 2 == 1)
+                if (enumValue % 2 != 0)
                 {
                     yield return i;
                     

@@ -23,12 +23,12 @@ namespace CrmToOnline
             }
         }
 
-        public EntityProgressTracker(string name, ProgressTracker sourceTracker, ProgressTracker targetTracker,
-            params ProgressTracker[] mainTrackers)
+        public EntityProgressTracker(string name, ProgressTracker sourceTracker = null, ProgressTracker targetTracker = null,
+            params ProgressTracker[] trackers)
         {
             Control = FormContext.Invoke(new CreateTrackerDelegate(() =>
                 FormContext.CreateEntityTrackerControl(name, sourceTracker, targetTracker,
-                    mainTrackers))) as EntityTrackerControl;
+                    trackers))) as EntityTrackerControl;
         }
 
         private delegate EntityTrackerControl CreateTrackerDelegate();

@@ -66,17 +66,17 @@ namespace CrmToOnline
 
         public string Name { get; }
 
-        public ProgressTracker(string processName, int? total = null, DateTime? lastUpdateOn = null, int? requested = null)
+        public ProgressTracker(string processName, int? total = null, DateTime? modifiedOn = null, int? current = null)
         {
             Name = processName;
             Control = FormContext.Invoke(new CreateTrackerDelegate(() =>
-                    FormContext.CreateTrackerControl(processName, total, lastUpdateOn, requested))
-                as TrackerControl);
+                    FormContext.CreateTrackerControl(processName, total, modifiedOn, current)))
+                as TrackerControl;
         }
 
         private delegate TrackerControl CreateTrackerDelegate();
 
-        public void IncrementCurrent(int value)
+        public void IncrementCurrent(int value = 1)
         {
             if (value == 0) return;
             int newCurrent;
