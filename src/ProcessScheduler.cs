@@ -421,7 +421,7 @@ namespace CrmToOnline
                     .SelectMany(e => e.ManyToManyRelationships)
                     .First(item => item.SchemaName == "systemuserroles_association");
 
-                var targetSystemuserRoleRelation = sourceMetadata
+                var targetSystemuserRoleRelation = targetMetadata
                     .SelectMany(e => e.ManyToManyRelationships)
                     .First(item => item.SchemaName == "systemuserroles_association");
 

@@ -71,7 +71,7 @@ namespace CrmToOnline.Processes
                         {
                             var teamReference = new EntityReference("team", (Guid)teamRole["teamid"]);
                             Tracing.Trace("teamReference", 4, TracingCategory.Values, Name, teamReference);
-                            var roleReference = new EntityReference("securityrole", (Guid)teamRole["roleid"]);
+                            var roleReference = new EntityReference("role", (Guid)teamRole["roleid"]);
                             Tracing.Trace("roleReference", 4, TracingCategory.Values, Name, roleReference);
 
                             await _connection.Disassociate(teamReference.LogicalName, teamReference.Id, new Relationship("teamroles_association"),

@@ -176,7 +176,7 @@ namespace CrmToOnline.Processes
             }
             _getUserTargetTracker.IncrementCurrent();
 
-            var sourceNonAdmins = await GetNonAdmins(Configuration.TargetCredentials.Credentials.Select(item => item.UserId), _targetConnection);
+            var sourceNonAdmins = await GetNonAdmins(Configuration.SourceCredentials.Credentials.Select(item => item.UserId), _sourceConnection);
             foreach (var nonAdmin in sourceNonAdmins)
             {
                 var alertText = $"The user (used to transfer data) does not have the System Administrator role in source CRM.";

@@ -103,7 +103,7 @@ namespace CrmToOnline.Processes
 					{
 						if (!createRecord.Contains("baseuomname"))
 						{
-							createRecord["baseuomname"] = _source.GetBaseUomName(sourceRecord.Id);
+							createRecord["baseuomname"] = await _source.GetBaseUomName(sourceRecord.Id);
 						}
 					}
 					break;
