@@ -17,6 +17,7 @@ namespace CrmToOnline.UserControls
             InitializeComponent();
             Text = title;
             AlertTextBox.Text = text;
+            AlertTextBox.Select(0, 0);
         }
     }
 }
