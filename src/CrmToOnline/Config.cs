@@ -112,7 +112,7 @@ namespace CrmToOnline
         _tracing.Trace("Start", 1, TracingCategory.Timing, id);
         ErrorOnLoad = false;
         ErrorLog.ClearErrors("Config");
-        var config = XDocument.Load(ConfigFilePath);
+        var config = XDocument.Parse(File.ReadAllText(ConfigFilePath));
         TracingLevel = 3;
         if (int.TryParse(config.Descendants("TracingLevel").FirstOrDefault()?.Value, out var tracingLevel))
         {
@@ -762,7 +762,7 @@ namespace CrmToOnline
       XDocument config;
       try
       {
-        config = XDocument.Load(ConfigFilePath);
+        config = XDocument.Parse(File.ReadAllText(ConfigFilePath));
       }
       catch (Exception ex)
       {

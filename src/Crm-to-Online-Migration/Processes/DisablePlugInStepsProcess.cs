@@ -75,7 +75,7 @@ namespace CrmToOnline.Processes
 
             if (File.Exists(automationPath))
             {
-                var automationXml = XDocument.Load(automationPath);
+                var automationXml = XDocument.Parse(File.ReadAllText(automationPath));
 
                 foreach (var automationNode in automationXml.Descendants("AutomationRecord"))
                 {

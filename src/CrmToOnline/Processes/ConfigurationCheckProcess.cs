@@ -433,7 +433,7 @@ namespace CrmToOnline.Processes
 					continue;
 				}
 
-				var configXml = XElement.Load(path);
+				var configXml = XElement.Parse(File.ReadAllText(path));
 				var source = configXml.Attribute("source")?.Value;
 				var target = configXml.Attribute("target")?.Value;
 

@@ -51,7 +51,7 @@ namespace CrmToOnline.Processes
             Tracing.Trace(nameof(processesPath), 1, TracingCategory.Values, Name, processesPath);
             if (File.Exists(processesPath))
             {
-                var processesXml = XDocument.Load(processesPath);
+                var processesXml = XDocument.Parse(File.ReadAllText(processesPath));
                 foreach (var processNode in processesXml.Descendants("Process"))
                 {
                     if (Guid.TryParse(processNode.Attribute("Id")?.Value, out var recordId))

@@ -51,7 +51,7 @@ namespace CrmToOnline.Processes
             Tracing.Trace(nameof(automationPath), 1, TracingCategory.Values, Name, automationPath);
             if (File.Exists(automationPath))
             {
-                var automationXml = XDocument.Load(automationPath);
+                var automationXml = XDocument.Parse(File.ReadAllText(automationPath));
                 foreach (var automationNode in automationXml.Descendants("AutomationRecord"))
                 {
                     if (Guid.TryParse(automationNode.Attribute("Id")?.Value, out var recordId))

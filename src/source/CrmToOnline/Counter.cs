@@ -48,7 +48,7 @@ namespace CrmToOnline
                     return;
                 }
 
-                var xmlDoc = XDocument.Load(fileName);
+                var xmlDoc = XDocument.Parse(File.ReadAllText(fileName));
 
                 _items = xmlDoc.Root?.Elements().Select(e => new CounterItem
                 {
