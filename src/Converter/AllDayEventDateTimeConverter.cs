@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Linq;
+using Crm;
 using CrmToOnline.Processes;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

@@ -1,6 +1,7 @@
 namespace CrmToOnline.Converter
 {
     using CsvLib;
+    using CompareSchema = CrmToOnline.Processes.CompareMetadata;
     using CrmToOnline.Processes;
     using Microsoft.Xrm.Sdk.Metadata;
     using System;

@@ -1,4 +1,5 @@
 using CsvLib;
+using CompareSchema = CrmToOnline.Processes.CompareMetadata;
 using CrmToOnline.Processes;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;

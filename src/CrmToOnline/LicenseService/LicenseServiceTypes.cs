@@ -27,4 +27,22 @@ namespace CrmToOnline.LicenseService
         [EnumMember]
         OnPremise = 1
     }
+
+    [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
+    [DataContract(Name = "InterfaceVersion", Namespace = "http://schemas.datacontract.org/2004/07/Donaubauer.Crm")]
+    public class InterfaceVersion
+    {
+    }
+
+    [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
+    [DataContract(Name = "VersionInfo", Namespace = "http://schemas.datacontract.org/2004/07/Donaubauer.Crm")]
+    public class VersionInfo
+    {
+    }
+
+    [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
+    [DataContract(Name = "SolutionInfo", Namespace = "http://schemas.datacontract.org/2004/07/Donaubauer.Crm")]
+    public class SolutionInfo
+    {
+    }
 }
