@@ -145,6 +145,19 @@ namespace CrmToOnline
 
                         break;
                     }
+                case QueryType.CloseCleanupResolution:
+                    {
+                        var entityName = values.First();
+                        query.EntityName = entityName;
+                        query.ColumnSet = new ColumnSet("createdon", EntityInformationCollection.Target[entityName].CloseInformation.KeyEntityAttributeName);
+                        if (values.Length > 1 && values[1] != null)
+                        {
+                            // transferred close records keep the createdon of the source, so only the ones created since the last run are checked
+                            query.Criteria.AddCondition("createdon", ConditionOperator.GreaterEqual, values[1]);
+                        }
+
+                        break;
+                    }
                 case QueryType.CancelledResolutions:
                     {
                         query.EntityName = values[0];
@@ -152,6 +165,8 @@ namespace CrmToOnline
                         query.Criteria.AddCondition(new ConditionExpression("statuscode", ConditionOperator.Equal, 3));
                         break;
                     }
+                // Goal: the inactive marketing lists that quick campaigns (bulkoperation) regard
+                case QueryType.Goal:
                 case QueryType.InactiveMarketingLists:
                     {
                         query.EntityName = "list";
