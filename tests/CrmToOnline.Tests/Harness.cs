@@ -51,9 +51,10 @@ namespace CrmToOnline.Tests
         {
             Directory.CreateDirectory(Organizations);
             Environment.SetEnvironmentVariable("CRM_STANDIN_ORGS", Organizations);
-            var samples = Path.Combine(Path.GetDirectoryName(typeof(Harness).Assembly.Location), "orgs");
+            var samples = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "orgs");
             foreach (var side in new[] { "source", "target" })
             {
+                File.Copy(Path.Combine(samples, $"localhost_{side}.json"), Path.Combine(Organizations, $"localhost_{side}.json"), true);
                 File.Copy(Path.Combine(samples, $"localhost_{side}.json"), Path.Combine(Organizations, $"localhost_{name}_{side}.json"), true);
             }
             return ($"http://localhost/{name}/source", $"http://localhost/{name}/target");
