@@ -185,7 +185,8 @@ namespace CrmToOnline.StandIn
                 case ConditionOperator.Equal:
                     return Is(result => result == 0);
                 case ConditionOperator.NotEqual:
-                    return Is(result => result != 0);
+                    // as CRM's "does not equal", the negations let empty values pass
+                    return value == null || Is(result => result != 0);
                 case ConditionOperator.GreaterThan:
                     return Is(result => result > 0);
                 case ConditionOperator.GreaterEqual:
@@ -199,7 +200,7 @@ namespace CrmToOnline.StandIn
                 case ConditionOperator.In:
                     return value != null && values.Any(item => Compare(value, item) == 0);
                 case ConditionOperator.NotIn:
-                    return value != null && values.All(item => Compare(value, item) != 0);
+                    return value == null || values.All(item => Compare(value, item) != 0);
                 case ConditionOperator.Like:
                 case ConditionOperator.NotLike:
                     var pattern = "^" + Regex.Escape(values.FirstOrDefault() as string ?? "").Replace("%", ".*").Replace("_", ".") + "$";

@@ -23,8 +23,8 @@ namespace CrmToOnline.StandIn
     ///     whose metadata this one shares, its own <c>entities</c> merged into it), and <c>records</c> per entity, typed by
     ///     the metadata: a lookup is <c>"id"</c> (first target) or <c>"entity:id"</c>, an option set an int, a date an ISO
     ///     string; a privilege's name stands for its id. Records get the stamps, owner and default state of a create at
-    ///     <c>created</c> (default 2020-01-01). The privilege records follow from the metadata, and a role with the System
-    ///     Administrator template holds every privilege at global depth.
+    ///     <c>created</c> (default 2020-01-01). The privilege records and the message filters of the SDK messages follow
+    ///     from the metadata, and a role with the System Administrator template holds every privilege at global depth.
     /// </remarks>
     internal sealed partial class Organization
     {
@@ -121,7 +121,7 @@ namespace CrmToOnline.StandIn
                     Table(table.Name)[record.Id] = record;
                 }
             }
-            AddPrivilegeRecords();
+            AddSystemRecords();
         }
 
         private static JObject Read(string path)
@@ -179,9 +179,22 @@ namespace CrmToOnline.StandIn
 
         private static Guid ReadId(string text) => Guid.TryParse(text, out var id) ? id : OrganizationMetadata.PrivilegeId(text);
 
-        /// <summary>The privilege records of the metadata, and every privilege for the System Administrator roles.</summary>
-        private void AddPrivilegeRecords()
+        /// <summary>
+        ///     The records that follow from the metadata: a message filter of each SDK message for each entity, the
+        ///     privileges, and every privilege at global depth for the System Administrator roles.
+        /// </summary>
+        private void AddSystemRecords()
         {
+            foreach (var message in Metadata.Find("sdkmessagefilter") == null ? new Entity[0] : Table("sdkmessage").Values.ToArray())
+            {
+                foreach (var entity in Metadata.Entities.Where(entity => entity.IsIntersect != true))
+                {
+                    var filter = NewRecord("sdkmessagefilter", OrganizationMetadata.NameGuid($"{message.Id}.{entity.LogicalName}"));
+                    filter["primaryobjecttypecode"] = entity.LogicalName;
+                    filter["sdkmessageid"] = message.ToEntityReference();
+                    Put(filter);
+                }
+            }
             if (Metadata.Find("privilege") == null)
             {
                 return;

@@ -17,6 +17,7 @@ namespace CrmToOnline.Tests
             var categories = Find<ListBox>("TracingCategoriesListBox");
             Harness.OnUi(() =>
             {
+                Harness.Form.SelectedViewPanelChange(this, CtoStage.Start);
                 batchSize.Value = 400;
                 Find<Button>("SaveConfigButton").PerformClick();
                 batchSize.Value = 100;

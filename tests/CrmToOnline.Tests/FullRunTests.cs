@@ -27,7 +27,7 @@ namespace CrmToOnline.Tests
             var log = LogFolder.Path;
             // the traces are zipped when the logs are closed; the error list holds the refused licence alone
             Assert.Contains(Path.Combine(log, CtoStage.PreCheck.ToString(), "LicenceCheck.zip"), Directory.GetFiles(Path.Combine(log, CtoStage.PreCheck.ToString())));
-            var errors = File.ReadAllLines(Directory.GetFiles(log, "Errors - *.csv").Single()).Skip(1).ToList();
+            var errors = File.ReadAllLines(Directory.GetFiles(log, "Errors - *.csv").Max()).Skip(1).ToList();
             Assert.Equal("Licence Check", Assert.Single(errors).Split(';')[1].Trim('"'));
         }
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;
 using Xunit;
 
@@ -75,6 +76,16 @@ namespace CrmToOnline.Tests
         public static async Task<(ServiceLogin source, ServiceLogin target)> LoginBoth(string name)
         {
             _ = Form;
+            // a new migration: no errors, mapping, delta dates or saved automation of an earlier one
+            ErrorLog.ClearErrors();
+            LogFolder.GenerateNewFolder();
+            foreach (var file in new[] { "mapping.xml", "counter.xml", "pluginsteps.xml", "processes.xml" })
+            {
+                File.Delete(".\\Configuration\\" + file);
+                File.Delete(Path.Combine(Config.ConfigFolderPath, file));
+            }
+            RecordMappingCollection.Mapping.Mappings.Clear();
+            await RecordMappingCollection.Mapping.Reset();
             var (sourceUrl, targetUrl) = FreshOrganizations(name);
             var source = await Login(sourceUrl);
             var target = await Login(targetUrl);

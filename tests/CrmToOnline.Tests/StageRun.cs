@@ -31,8 +31,6 @@ namespace CrmToOnline.Tests
         public static async Task<StageRun> PreCheckAsync(string name)
         {
             var (sourceLogin, targetLogin) = await Harness.LoginBoth(name);
-            ErrorLog.ClearErrors();
-            await RecordMappingCollection.Mapping.Reset();
             var run = new StageRun
             {
                 Source = sourceLogin.GetConnection<SourceCrmConnection>(),
