@@ -366,6 +366,8 @@ namespace CrmToOnline.StandIn
                 query.PageInfo = new PagingInfo { Count = (int)fetch.Attribute("count"), PageNumber = (int?)fetch.Attribute("page") ?? 1, PagingCookie = (string)fetch.Attribute("paging-cookie") };
             }
             ReadFetchNode(entity, query.EntityName, query.ColumnSet, query.Criteria, query.LinkEntities, query.Orders);
+            // An entity without attribute elements returns all columns.
+            query.ColumnSet.AllColumns |= query.ColumnSet.Columns.Count == 0;
             return query;
         }
 
