@@ -78,6 +78,9 @@ namespace CrmToOnline.Tests
             _ = Form;
             // a new migration: no errors, mapping, delta dates or saved automation of an earlier one
             ErrorLog.ClearErrors();
+            // the logs earlier tests left open are closed first: two of one name in one log folder (named by the
+            // second) would collide when a run closes all logs
+            await Task.WhenAny(LogFolder.CloseLogs());
             LogFolder.GenerateNewFolder();
             foreach (var file in new[] { "mapping.xml", "counter.xml", "pluginsteps.xml", "processes.xml" })
             {

@@ -17,6 +17,7 @@ namespace CrmToOnline.Tests
         /// </summary>
         public static async Task WithConfiguration(string elements, Func<Task> test)
         {
+            _ = Harness.Form; // up before the configuration changes: its start reads the configuration
             var saved = File.ReadAllText(Config.ConfigFilePath);
             // Load keeps these two when the file names none
             var (fallBackUser, updateSourceUsers) = (Config.Configuration.FallBackUser, Config.Configuration.UpdateSourceUsers.ToList());
