@@ -100,8 +100,11 @@ namespace CrmToOnline.Tests
 
             // whole numbers: a target range narrower than the source's is a warning
             var number = Compare("<Converter Type='IntegerToDecimal' SourceEntity='account' SourceAttribute='numberofemployees' TargetEntity='account' />");
-            Assert.True(number(new IntegerAttributeMetadata { LogicalName = "numberofemployees", MinValue = -1000, MaxValue = 1000 }, new DecimalAttributeMetadata { LogicalName = "numberofemployees", MinValue = 0, MaxValue = 100 }).HasWarnings());
-            Assert.False(number(new IntegerAttributeMetadata { LogicalName = "numberofemployees", MinValue = 0, MaxValue = 1000 }, new DecimalAttributeMetadata { LogicalName = "numberofemployees", MinValue = 0, MaxValue = 100000 }).HasWarnings());
+            bool Narrower(int min, int max, decimal targetMin, decimal targetMax) => number(new IntegerAttributeMetadata { LogicalName = "numberofemployees", MinValue = min, MaxValue = max },
+                new DecimalAttributeMetadata { LogicalName = "numberofemployees", MinValue = targetMin, MaxValue = targetMax }).HasWarnings();
+            Assert.True(Narrower(-10, 100, 0, 100));
+            Assert.True(Narrower(0, 1000, 0, 100));
+            Assert.False(Narrower(0, 100, -10, 1000));
 
             // option sets: every source option needs a target option, of its own value or mapped (-1: left empty)
             var options = Compare("<Mapping SourceEntity='account' SourceAttribute='industrycode' TargetEntity='account'><Value source='2' target='30' /><Value source='5' target='-1' /></Mapping>");
