@@ -575,7 +575,7 @@ namespace CrmToOnline
                 .Where(attribute => targetExtendedAttributeNames.Contains(attribute.LogicalName))
                 .ToList();
 
-            var sourceExtendedAttributeNames = EntityInformationCollection.Source[targetEntityMetadata.LogicalName]?.ExtendedAttributes ?? new List<string>();
+            var sourceExtendedAttributeNames = EntityInformationCollection.Source[sourceEntityMetadata.LogicalName]?.ExtendedAttributes ?? new List<string>();
             var sourceRequiredTargetExtendedAttributes = sourceEntityMetadata.Attributes
                 .Where(attribute => sourceExtendedAttributeNames.Contains(attribute.LogicalName))
                 .MapAttributes(targetEntityMetadata)
