@@ -167,10 +167,9 @@ namespace CrmToOnline.Processes
                                                                             .Distinct()
                                                                             .ToList();
 
-                            var defaultStatusCode = await _target.GetDefaultStatusCode(deleteEntityName, 0);
-
                             foreach (var inactiveParent in inactiveParents)
                             {
+                                var defaultStatusCode = await _target.GetDefaultStatusCode(inactiveParent.LogicalName, 0);
                                 await _batcher.AddRangeAsync(await _target.SetStateRecord(new Entity(inactiveParent.LogicalName, inactiveParent.Id), 0, defaultStatusCode, false));
                             }
                             await _batcher.Finish();
