@@ -17,7 +17,7 @@ namespace CrmToOnline.OrganizationService
                 var connection = _crmServiceClient ?? (_crmServiceClient = _login.GetCrmServiceClient());
                 if (!connection.IsReady)
                 {
-                    connection.OrganizationServiceProxy.Authenticate();
+                    connection.OrganizationServiceProxy?.Authenticate();
                 }
 
                 if (connection.OrganizationServiceProxy?.SecurityTokenResponse == null)
