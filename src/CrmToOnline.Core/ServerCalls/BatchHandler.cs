@@ -99,7 +99,7 @@ namespace CrmToOnline.ServerCalls
                 }
                 var currentRequestCount = _organizationRequests.RecursiveCount();
                 _tracing.Trace(nameof(currentRequestCount), 5, TracingCategory.Values, Name, currentRequestCount, nameof(AddRangeAsync));
-                if (currentRequestCount + newRequestCount > BatchSize)
+                if (executeRequests == null && currentRequestCount + newRequestCount > BatchSize)
                 {
                     executeRequests = _organizationRequests;
                     _organizationRequests = new List<OrganizationRequest>();
@@ -157,7 +157,7 @@ namespace CrmToOnline.ServerCalls
                 }
                 var currentRequestCount = _organizationRequests.RecursiveCount();
                 _tracing.Trace(nameof(currentRequestCount), 5, TracingCategory.Values, Name, currentRequestCount, nameof(AddRange));
-                if (currentRequestCount + newRequestCount > BatchSize)
+                if (executeRequests == null && currentRequestCount + newRequestCount > BatchSize)
                 {
                     executeRequests = _organizationRequests;
                     _organizationRequests = new List<OrganizationRequest>();
@@ -213,8 +213,9 @@ namespace CrmToOnline.ServerCalls
             ExecuteBatch(executeRequests, tracker);
             tracker?.IncrementRequested(executeRequests?.RecursiveCount());
             _allCompletedEvent.Wait();
-            await Task.WhenAll(_runningTasks);
-            _runningTasks.Clear();
+            await Task.WhenAll(RunningTasksSnapshot());
+            lock (_runningTasks)
+                _runningTasks.Clear();
             IsFaulted();
             _tracing.Trace("End", 5, TracingCategory.Timing, Name, null, nameof(Finish));
             await _tracing.CloseLog();
@@ -234,7 +235,7 @@ namespace CrmToOnline.ServerCalls
             }
             _tracing.Trace(nameof(executeRequests), 5, TracingCategory.Parameters, Name, executeRequests, nameof(Dispose));
             ExecuteBatch(executeRequests, null);
-            Task.WaitAll(_runningTasks.ToArray());
+            Task.WaitAll(RunningTasksSnapshot());
             _tracing.Trace("End", 5, TracingCategory.Timing, Name, null, nameof(Dispose));
         }
 
@@ -248,7 +249,8 @@ namespace CrmToOnline.ServerCalls
         private void ExecuteBatch(RequestInformation information, ProgressTracker tracker)
         {
             _tracing.Trace("Start", 5, TracingCategory.Timing, Name, null, nameof(ExecuteBatch));
-            _runningTasks.RemoveAll(r => r.IsCompleted);
+            lock (_runningTasks)
+                _runningTasks.RemoveAll(r => r.IsCompleted);
             try
             {
                 _allCompletedEvent.Reset();
@@ -257,7 +259,8 @@ namespace CrmToOnline.ServerCalls
                     .ContinueWith(
                         RecieveExecuteMultipleResult,
                         information);
-                _runningTasks.Add(task.Unwrap());
+                lock (_runningTasks)
+                    _runningTasks.Add(task.Unwrap());
             }
             catch (Exception ex)
             {
@@ -270,7 +273,8 @@ namespace CrmToOnline.ServerCalls
         private async Task ExecuteBatchAsync(RequestInformation information, ProgressTracker tracker)
         {
             _tracing.Trace("Start", 5, TracingCategory.Timing, Name, null, nameof(ExecuteBatchAsync));
-            _runningTasks.RemoveAll(r => r.IsCompleted);
+            lock (_runningTasks)
+                _runningTasks.RemoveAll(r => r.IsCompleted);
             try
             {
                 _allCompletedEvent.Reset();
@@ -279,7 +283,8 @@ namespace CrmToOnline.ServerCalls
                     .ContinueWith(
                         RecieveExecuteMultipleResult,
                         information).Unwrap();
-                _runningTasks.Add(task);
+                lock (_runningTasks)
+                    _runningTasks.Add(task);
                 await task;
             }
             catch (Exception ex)
@@ -309,6 +314,8 @@ namespace CrmToOnline.ServerCalls
                 _tracing.Trace(msg, 5, TracingCategory.Error, Name, null, nameof(RecieveExecuteMultipleResult));
                 throw new Exception(msg);
             }
+            try
+            {
             if (task.IsFaulted)
             {
                 Exception taskException = task.Exception;
@@ -343,9 +350,13 @@ namespace CrmToOnline.ServerCalls
             {
                 OnBatchCompleted(information.Request, (ExecuteMultipleResponse)task.Result);
             }
-            if (Interlocked.Decrement(ref _taskCount) <= 0)
+            }
+            finally
             {
-                _allCompletedEvent.Set();
+                if (Interlocked.Decrement(ref _taskCount) <= 0)
+                {
+                    _allCompletedEvent.Set();
+                }
             }
             _tracing.Trace("End", 5, TracingCategory.Timing, Name, null, nameof(RecieveExecuteMultipleResult));
         }
@@ -362,5 +373,11 @@ namespace CrmToOnline.ServerCalls
         }
 
         private readonly object _countLock = new object();
+
+        private Task[] RunningTasksSnapshot()
+        {
+            lock (_runningTasks)
+                return _runningTasks.ToArray();
+        }
     }
 }
