@@ -151,7 +151,7 @@ namespace CrmToOnline.InformationEntities
 
             using (await _mappingLock.ReadLockAsync())
             {
-                recordMappings = Mappings.Except(UserMapping.Mappings, new RecordMappingComparer());
+                recordMappings = Mappings.Except(UserMapping.Mappings, new RecordMappingComparer()).ToList();
             }
 
             var doc = new XDocument(
