@@ -147,6 +147,7 @@ namespace CrmToOnline
         _tracing.Trace(nameof(LogFolder), 1, TracingCategory.Values, id, LogFolder);
 
         UserMapping = new Dictionary<Guid, Guid>();
+        UpdateSourceUsers = new List<Guid>();
         var userMapping = config.Descendants("UserMapping").FirstOrDefault();
         if (userMapping != null)
         {
@@ -201,6 +202,7 @@ namespace CrmToOnline
         }
         _tracing.Trace(nameof(InactiveUserMapping), 1, TracingCategory.Values, id, InactiveUserMapping);
 
+        FallBackUser = Guid.Empty;
         var fallBackUserId = config.Descendants("FallBackUserId").FirstOrDefault()?.Value;
         if (!string.IsNullOrWhiteSpace(fallBackUserId) && !Guid.TryParse(fallBackUserId, out FallBackUser))
         {
