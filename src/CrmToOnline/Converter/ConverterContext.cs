@@ -47,11 +47,19 @@ namespace CrmToOnline.Converter
                 return;
             }
 
-            var localTimeZones = TimeZoneInfo.GetSystemTimeZones().ToLookup(item => item.Id, item => item);
-            var allTimeZones = await _sourceCrm.RetrieveRecords(QueryType.TimeZones);
-            _sourceTimeZones = allTimeZones
-                .Where(record => localTimeZones.Contains(record.GetAttributeValue<string>("standardname")))
-                .ToDictionary(item => item.GetAttributeValue<int>("timezonecode"), item => localTimeZones[item.GetAttributeValue<string>("standardname")].FirstOrDefault());
+            try
+            {
+                var localTimeZones = TimeZoneInfo.GetSystemTimeZones().ToLookup(item => item.Id, item => item);
+                var allTimeZones = await _sourceCrm.RetrieveRecords(QueryType.TimeZones);
+                _sourceTimeZones = allTimeZones
+                    .Where(record => localTimeZones.Contains(record.GetAttributeValue<string>("standardname")))
+                    .ToDictionary(item => item.GetAttributeValue<int>("timezonecode"), item => localTimeZones[item.GetAttributeValue<string>("standardname")].FirstOrDefault());
+            }
+            catch
+            {
+                _timeZoneGatekeeper.Release();
+                throw;
+            }
 
             _timeZoneGatekeeper.Release();
         }
@@ -78,8 +86,16 @@ namespace CrmToOnline.Converter
                 return;
             }
 
-            var usersSettings = await _sourceCrm.RetrieveRecords(QueryType.ConversionContextUsersSettings);
-            _sourceUsersSettings = usersSettings.ToDictionary(record => record.Id, record => record);
+            try
+            {
+                var usersSettings = await _sourceCrm.RetrieveRecords(QueryType.ConversionContextUsersSettings);
+                _sourceUsersSettings = usersSettings.ToDictionary(record => record.Id, record => record);
+            }
+            catch
+            {
+                _userSettingsGatekeeper.Release();
+                throw;
+            }
 
             _userSettingsGatekeeper.Release();
         }
