@@ -472,7 +472,7 @@ namespace CrmToOnline.Processes
                     Ui.WriteLine("  --> Update for couple elements in async channel");
                     var updateBulk = new OrganizationRequestCollection();
                     updateBulk.AddRange(relationReqList);
-                    while ((from item in createRecords where !item.Contains("statecode") || (item.Contains("statecode") && item.GetAttributeValue<OptionSetValue>("statecode").Value == 0) select item).Count() < finalCreateRecords.Count)
+                    while ((from item in finalCreateRecords where !item.Contains("statecode") || (item.Contains("statecode") && item.GetAttributeValue<OptionSetValue>("statecode").Value == 0) select item).Count() < finalCreateRecords.Count)
                     {
                         //Need to wait, because all records need to be created
                         Thread.Sleep(10);
@@ -766,8 +766,8 @@ namespace CrmToOnline.Processes
                 if (!Config.PreviewSessionOptions.IncludeStatus && sMetadata.IsIntersect != true)
                 {
 
-                    mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statecode").Key);
-                    mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statuscode").Key);
+                    if (mappedFields.ContainsValue("statecode")) mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statecode").Key);
+                    if (mappedFields.ContainsValue("statuscode")) mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statuscode").Key);
                 }
                 if (Config.PreviewSessionOptions.MaxRecords != 0)
                 {

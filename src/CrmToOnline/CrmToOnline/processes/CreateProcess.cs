@@ -190,7 +190,7 @@ namespace CrmToOnline.Processes
 						foreach (var attribute in systemRequiredAttributes)
 						{
 							Logger.WriteToFile("adding back system required attribute: " + attribute + " in entity: " + recordType);
-							sourceCleared.Attributes.Add(attribute, sourceRecord[attribute]); //needs to added to prevent the plugins from throwing null pointes
+							sourceCleared.Attributes[attribute] = sourceRecord[attribute]; //needs to added to prevent the plugins from throwing null pointes
 						}
 					}
 					requestList.Add(request);
@@ -245,6 +245,7 @@ namespace CrmToOnline.Processes
 				if (reassignPersonalChannelRequestList != null)
 				{
 					await SavedoneProcess.ExecuteMultiple(requestList);
+					requestList.Clear();
 					await SavedoneProcess.ExecuteMultiple(new List<OrganizationRequest>() { reassignPersonalChannelRequestList });
 				}
 				if (reassignPersonalChannelQueueItemRequestList != null)
@@ -263,7 +264,7 @@ namespace CrmToOnline.Processes
 					await SavedoneProcess.ExecuteMultiple();
 				}
 
-				requestList.Capacity = 0;
+				requestList.Capacity = requestList.Count;
 				return requestList;
 			}
 			else
