@@ -99,6 +99,8 @@ namespace CrmToOnline.Processes
                      , _plugInSteps.CreateStep(CtoPlugInSteps.UpdatePhase20, null, $"{_close.KeyEntity}, {_close.Close}")
                 );
             Tracing.Trace("_addedPlugInSteps", 1, TracingCategory.Values, correlationId, _addedPlugInSteps);
+            try
+            {
 
             var sourceRecords = await getSourceRecords;
             Tracing.Trace("sourceRecords", 1, TracingCategory.Values, correlationId, sourceRecords);
@@ -177,7 +179,11 @@ namespace CrmToOnline.Processes
             await _closeBatcher.Finish(_setCloseTracker);
             _setCloseTracker.Status = ProcessStatus.Finished;
 
-            await Task.WhenAll(_addedPlugInSteps.Select(s => _plugInSteps.StepCleanUp(s.Id)));
+            }
+            finally
+            {
+                await Task.WhenAll(_addedPlugInSteps.Select(s => _plugInSteps.StepCleanUp(s.Id)));
+            }
             EntityProgressTracker.Status = ProcessStatus.Finished;
 
             Tracing.Trace("End", 1, TracingCategory.Timing, correlationId);
