@@ -49,9 +49,18 @@ namespace CrmToOnline.InformationEntities
                 EntityFilters = EntityFilters.Attributes | EntityFilters.Entity | EntityFilters.Relationships | EntityFilters.Privileges,
                 RetrieveAsIfPublished = false
             };
-            var allMetadata = ((RetrieveAllEntitiesResponse)await _connection.Execute(request))
-                .EntityMetadata
-                .ToDictionary(item => item.LogicalName, item => item);
+            Dictionary<string, EntityMetadata> allMetadata;
+            try
+            {
+                allMetadata = ((RetrieveAllEntitiesResponse)await _connection.Execute(request))
+                    .EntityMetadata
+                    .ToDictionary(item => item.LogicalName, item => item);
+            }
+            catch
+            {
+                _metadataGateKeeper.Release();
+                throw;
+            }
 
             lock (_metadataLock)
             {
