@@ -99,6 +99,8 @@ namespace CrmToOnline
         {
             Task.Run(async () =>
             {
+                try
+                {
                 BeginInvoke(() => _stageDisplay.Enabled = true);
                 if (_hasRunBefore)
                 {
@@ -133,6 +135,16 @@ namespace CrmToOnline
                     ProgrammLaeuftPictureBox.Visible = false;
                     _running = false;
                 });
+                }
+                catch (Exception ex)
+                {
+                    BeginInvoke(() =>
+                    {
+                        ((StartControl)Panels[CtoStage.Start]).Enabled = true;
+                        ProgrammLaeuftPictureBox.Visible = false;
+                        MessageBox.Show(ex.Message, "Import failed");
+                    });
+                }
             }).ConfigureAwait(false);
         }
 
