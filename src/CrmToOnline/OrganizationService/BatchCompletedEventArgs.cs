@@ -22,7 +22,7 @@ namespace CrmToOnline.OrganizationService
             var responsesRaw = response.Responses.SelectMany(
                 (item, index) =>
                     item.Response is not ExecuteTransactionResponse batchResponse
-                        ? new((int, int), ExecuteMultipleResponseItem)[] {((index, 0), item)}
+                        ? new((int, int), ExecuteMultipleResponseItem)[] {((index, item.Fault is ExecuteTransactionFault transactionFault ? transactionFault.FaultedRequestIndex : 0), item)}
                         : item.Fault == null
                             ? batchResponse.Responses
                                 .Select((res, innerIndex) => ((index, innerIndex), new ExecuteMultipleResponseItem
