@@ -455,6 +455,11 @@ namespace CrmToOnline.Processes
 			EntityProgressTracker.Status = ProcessStatus.Finished;
 			Tracing.Trace("End", 1, TracingCategory.Timing, "ConfigurationCheck");
 
+			if (Config.Configuration.ErrorOnLoad)
+			{
+				result = StoppingPoint.Never;
+			}
+
 			return result;
 		}
 	}
