@@ -118,7 +118,12 @@ namespace CrmToOnline.Processes
 					Guid targetId;
 					if (nameDiffers)
 					{
-						targetId = (Guid)await ConverterManager.ConvertAttribute(record, _targetEntityName, sourcePrimaryIdAttributeName, ConverterManager.GetContext(_source, _target), Tracing);
+						object convertedTargetId = await ConverterManager.ConvertAttribute(record, _targetEntityName, sourcePrimaryIdAttributeName, ConverterManager.GetContext(_source, _target), Tracing);
+						if (!(convertedTargetId is Guid))
+						{
+							continue;
+						}
+						targetId = (Guid)convertedTargetId;
 					}
 					else
 					{
