@@ -178,7 +178,7 @@ namespace CrmToOnline.Processes
             }
 
             var sourceRecordsLookup = sourceRecords.ToLookup(record => record.GetAttributeValue<EntityReference>(sourcePrimaryIdAttributeName).Id);
-            var targetRecordsDictionary = targetRecords.ToDictionary(e => e.Id);
+            var targetRecordsDictionary = targetRecords.GroupBy(e => e.Id).ToDictionary(g => g.Key, g => g.First());
             sourceRecordsLookup = await CorrectSelectedEntitiesAsync(sourceRecordsLookup);
             if (sourceRecordsLookup == null)
             {
@@ -290,7 +290,7 @@ namespace CrmToOnline.Processes
                             }
 
                             var parentAttribute = (from pair in unmatchedIds
-                                                   where pair.Key is EntityReference
+                                                   where pair.Key is string
                                                    select pair)
                                  .FirstOrDefault();
 
@@ -336,11 +336,11 @@ namespace CrmToOnline.Processes
                                 try
                                 {
                                     await CrmSchema.ProcessRecord(fetchRecord, newRecord, this, mappedFields, fieldMappings, unmatchedIds);
-                                    if ((sourceRecordsItems[0].Contains("statecode") &&
-                                        sourceRecordsItems[0].GetAttributeValue<OptionSetValue>("statecode").Value != 0))
+                                    if ((fetchRecord.Contains("statecode") &&
+                                        fetchRecord.GetAttributeValue<OptionSetValue>("statecode").Value != 0))
                                     {
-                                        Entity copyFetchRecord = new Entity(sourceRecordsItems[0].LogicalName);
-                                        sourceRecordsItems[0].CopyTo(copyFetchRecord);
+                                        Entity copyFetchRecord = new Entity(fetchRecord.LogicalName);
+                                        fetchRecord.CopyTo(copyFetchRecord);
                                         copyFetchRecord.Attributes.Remove("statecode");
                                         copyFetchRecord.Attributes.Remove("statuscode");
                                         await CrmSchema.ProcessRecord(copyFetchRecord, newRecord, this, mappedFields, fieldMappings, unmatchedIds);
@@ -387,7 +387,7 @@ namespace CrmToOnline.Processes
                                 }
 
                                 var parentAttribute = (from pair in unmatchedIds
-                                                       where pair.Key is EntityReference
+                                                       where pair.Key is string
                                                        select pair)
                                             .FirstOrDefault();
 
@@ -450,13 +450,13 @@ namespace CrmToOnline.Processes
                                         parents.Add(d.GetAttributeValue<EntityReference>(sourceParentAttributeName).Id);
                                     });
                         parents.RemoveWhere((o) => createRecords.Select(r => r.GetAttributeValue<EntityReference>(sourcePrimaryIdAttributeName).Id).Contains(o));
-                        while ((from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.Id) select item).Count() > 0)
+                        while ((from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.GetAttributeValue<EntityReference>(sourceParentAttributeName).Id) select item).Count() > 0)
                         {
-                            var equalRecords = new List<Entity>(from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.Id) select item);
-                            var equalIds = new List<Guid>(from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.Id) select item.GetAttributeValue<EntityReference>(sourcePrimaryIdAttributeName).Id);
+                            var equalRecords = new List<Entity>(from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.GetAttributeValue<EntityReference>(sourceParentAttributeName).Id) select item);
+                            var equalIds = new List<Guid>(from item in createRecords where !item.Contains(sourceParentAttributeName) || parents.Contains(item.GetAttributeValue<EntityReference>(sourceParentAttributeName).Id) select item.GetAttributeValue<EntityReference>(sourcePrimaryIdAttributeName).Id);
                             sortedRecords.AddRange(equalRecords);
-                            //Remove all entities set in this run as parents and set to the hierarchy list
-                            parents.ExceptWith(equalIds);
+                            //Mark all entities set in this run as available parents and set to the hierarchy list
+                            parents.UnionWith(equalIds);
                             createRecords.RemoveAll(item => equalRecords.Contains(item));
                         }
                     }
@@ -675,7 +675,7 @@ namespace CrmToOnline.Processes
                                 ColumnSet = new ColumnSet(basicField)
                             },
                             cancellationToken)));
-                        var filter = new Func<Entity, bool>((item) => repairSource.Select(r => r.Id).Contains(item.Id));
+                        var filter = new Func<Entity, bool>((item) => repairTarget.Select(r => r.Id).Contains(item.Id));
 
                         foreach (var repairRecord in repairSource.Where(item => item.Contains(parent) && !filter(item)))
                         {
@@ -757,8 +757,8 @@ namespace CrmToOnline.Processes
                 if (Config.OverrideStates)
                 {
                     Ui.WriteLine(" -> statecode override is on, statecode and statuscode are temporary deleted..");
-                    mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statecode").Key);
-                    mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statuscode").Key);
+                    if (mappedFields.ContainsValue("statecode")) mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statecode").Key);
+                    if (mappedFields.ContainsValue("statuscode")) mappedFields.Remove(mappedFields.FirstOrDefault(i => i.Value == "statuscode").Key);
                 }
             }
             else
