@@ -95,7 +95,7 @@ namespace CrmToOnline.Processes
 
                     foreach (var valueProblemRecord in valueProblemRecords)
                     {
-                        var recordName = valueProblemRecord.GetAttributeValue<string>(entityCheck.PrimaryNameAttribute);
+                        var recordName = string.IsNullOrWhiteSpace(entityCheck.PrimaryNameAttribute) ? null : valueProblemRecord.GetAttributeValue<string>(entityCheck.PrimaryNameAttribute);
                         foreach (var attributeCheck in entityCheck.AttributeChecks)
                         {
                             if (!valueProblemRecord.Contains(attributeCheck.LogicalName)) continue;
@@ -148,9 +148,11 @@ namespace CrmToOnline.Processes
                         {
                             if (!statusProblemRecord.Contains("statuscode") || !statusProblemRecord.Contains("statecode")) continue;
 
-                            var recordName = statusProblemRecord.GetAttributeValue<string>(entityCheck.PrimaryNameAttribute);
+                            var recordName = string.IsNullOrWhiteSpace(entityCheck.PrimaryNameAttribute) ? null : statusProblemRecord.GetAttributeValue<string>(entityCheck.PrimaryNameAttribute);
                             var statusCode = statusProblemRecord.GetAttributeValue<OptionSetValue>("statuscode").Value;
                             var stateCode = statusProblemRecord.GetAttributeValue<OptionSetValue>("statecode").Value;
+
+                            result = StoppingPoint.OnWarnings;
 
                             string errorMessage = $"{entityCheck.DisplayName}({statusProblemRecord.Id}) - {recordName} - Status {statusCode} is not valid for State {stateCode}.";
 
