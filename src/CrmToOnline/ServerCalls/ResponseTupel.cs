@@ -42,7 +42,7 @@ namespace CrmToOnline.ServerCalls
 
         public string ToString(bool includeLinks = false, bool includeTrace = false)
         {
-            StringBuilder sb = new StringBuilder($"{RequestName} of {ItemReference.LogicalName} with id {ItemReference.Id}: {Fault.Message}");
+            StringBuilder sb = new StringBuilder($"{RequestName} of {ItemReference.LogicalName} with id {ItemReference.Id}: {Fault?.Message}");
             if (includeLinks)
             {
                 var sourceRecordReference = EntityMappingCollection.Mapping.ReverseMap(ItemReference);
@@ -69,7 +69,7 @@ namespace CrmToOnline.ServerCalls
                     sb.AppendLine("\t\t\t\t\tTraceText: " + Fault.TraceText);
                 }
 
-                var innerFault = Fault.InnerFault;
+                var innerFault = Fault?.InnerFault;
                 while (innerFault != null)
                 {
                     sb.AppendLine("\t\t\t\t\tInnerfault: " + innerFault.Message + " | TraceText: " + innerFault.TraceText);
