@@ -168,7 +168,7 @@ namespace CrmToOnline.UserControls
                                                           else
                                                           {
                                                               TrackerProgressBar.Value =
-                                                                  (int)Math.Round((double)(_current * TrackerProgressMaximum) / _target.Value);
+                                                                  (int)Math.Round((double)_current * TrackerProgressMaximum / _target.Value);
                                                           }
                                                       }));
         }
