@@ -119,7 +119,7 @@ namespace CrmToOnline.Processes
 
                     break;
 
-                case "campaignactivity":
+                case "campaign":
                     if (_sourceEntityName == "bulkoperation")
                     {
                         List<Guid> hydrationGoalIds = sourceRecords.Select(
@@ -650,7 +650,7 @@ namespace CrmToOnline.Processes
 
                             Tracing.Trace("parentReference", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", parentReference);
 
-                            if (!parentIndex.ContainsKey(parentReference))
+                            if (parentReference == null || !parentIndex.ContainsKey(parentReference))
                             {
                                 //Parent not found on target -> must be created -> update possible
                                 Tracing.Trace("Parent not found. Newly created record -> no need to unlock pricing or setstate.", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
@@ -1359,6 +1359,12 @@ namespace CrmToOnline.Processes
                     EntityProgressTracker.Alert("Exceptions during update of Batcher: " + ex?.ToString());
 
                     Tracing.Trace("Batcher Error", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", ex);
+
+                    var error = new CtoError(ex) { RequestName = "Update", ItemReference = updateRecord.ToEntityReference() };
+
+                    ErrorLog.AddError(error);
+
+                    _errorOnUpdate = true;
 
                     _updateTracker.IncrementCurrent();
                 }
