@@ -371,8 +371,8 @@ namespace CrmToOnline.Processes
             var diff = new DifferenceInformation("Attributes");
 
             foreach (var attributeMetadata in source.Attributes.Where(a =>
-                                                                           a.AttributeType !=
-                                                                           AttributeTypeCode.Virtual &&
+                                                                           (a.AttributeType !=
+                                                                           AttributeTypeCode.Virtual || a is MultiSelectPicklistAttributeMetadata) &&
                                                                            a.IsCustomizable.Value &&
                                                                            a.IsValidForRead.GetValueOrDefault(false)))
             {
@@ -564,7 +564,7 @@ namespace CrmToOnline.Processes
                 var mappedSourceRelationshipSchemaName = sourceRelationshipSchemaName;
                 if (Config.Configuration.RelationShipMappings.Contains(sourceRelationshipSchemaName))
                 {
-                    mappedSourceRelationshipSchemaName = Config.Configuration.RelationShipMappings[sourceRelationship.SchemaName].FirstOrDefault();
+                    mappedSourceRelationshipSchemaName = Config.Configuration.RelationShipMappings[sourceRelationshipSchemaName].FirstOrDefault();
                 }
                 Tracing.Trace(mappedSourceRelationshipSchemaName);
 
