@@ -127,9 +127,9 @@ namespace CrmToOnline.Processes
                 return;
             }
 
-            foreach (var entityCheck in _checks.Where(item => item.LogicalName == entityName))
+            foreach (var entityCheck in _checks.Where(item => problemRecords.Any(record => record.LogicalName == item.LogicalName)))
             {
-                foreach (var problemRecord in problemRecords)
+                foreach (var problemRecord in problemRecords.Where(record => record.LogicalName == entityCheck.LogicalName))
                 {
                     Tracing.Trace("problemRecord", 5, TracingCategory.Values, Name, problemRecord, nameof(BatchHandlerOnBatchCompleted));
                     var recordName = !string.IsNullOrWhiteSpace(entityCheck.PrimaryNameAttribute)
