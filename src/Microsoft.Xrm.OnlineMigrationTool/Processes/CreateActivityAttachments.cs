@@ -85,7 +85,9 @@ namespace CrmToOnline.Processes
             List<Task> openTasks = Enumerable.Range(0, _taskCount).Select(i => Task.CompletedTask).ToList();
             foreach (IEnumerable<Guid> transferPartition in toTransfer.Partition(_partitionSize))
             {
-                openTasks.Remove(await Task.WhenAny(openTasks));
+                Task finishedTask = await Task.WhenAny(openTasks);
+                openTasks.Remove(finishedTask);
+                await finishedTask;
                 openTasks.Add(CreateAttachmentPartition(transferPartition));
             }
             await Task.WhenAll(openTasks);
