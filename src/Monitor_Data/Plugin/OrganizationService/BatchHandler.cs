@@ -181,8 +181,12 @@ namespace CrmToOnline.OrganizationService
             tracker?.IncrementRequested(executeRequests?.RecursiveCount());
 
             _allCompletedEvent.Wait();
-            await Task.WhenAll(_runningTasks);
-            _runningTasks.Clear();
+            Task[] running;
+            lock (_runningTasks)
+                running = _runningTasks.ToArray();
+            await Task.WhenAll(running);
+            lock (_runningTasks)
+                _runningTasks.Clear();
 
             IsFaulted();
 
@@ -207,7 +211,10 @@ namespace CrmToOnline.OrganizationService
             _tracing.Trace("executeRequests", 5, TracingCategory.Parameters, Name, executeRequests);
             ExecuteBatch(executeRequests, null);
 
-            Task.WaitAll(_runningTasks.ToArray());
+            Task[] running;
+            lock (_runningTasks)
+                running = _runningTasks.ToArray();
+            Task.WaitAll(running);
             _tracing.Trace("End", 5, TracingCategory.Timing, Name);
 
 
@@ -227,7 +234,8 @@ namespace CrmToOnline.OrganizationService
         {
             _tracing.Trace("Start", 5, TracingCategory.Timing, Name);
 
-            _runningTasks.RemoveAll(r => r.IsCompleted);
+            lock (_runningTasks)
+                _runningTasks.RemoveAll(r => r.IsCompleted);
 
             try
             {
@@ -237,7 +245,8 @@ namespace CrmToOnline.OrganizationService
                     .Execute(information.Request, null, tracker)
                     .ContinueWith(RecieveExecuteMultipleResult, information).Unwrap();
 
-                _runningTasks.Add(task);
+                lock (_runningTasks)
+                    _runningTasks.Add(task);
             }
             catch (LowDiskSpaceException)
             {
@@ -309,6 +318,7 @@ namespace CrmToOnline.OrganizationService
                         else
                         {
                             ExecuteBatch(information, null);
+                            requestCount = 0;
                         }
 
                     }
