@@ -470,9 +470,9 @@ namespace CrmToOnline.Processes
 
                 var sourceTraversedPath = sourceRecord.GetAttributeValue<string>("traversedpath");
                 Tracing.Trace(nameof(sourceTraversedPath), 3, TracingCategory.Values, correlationId + "_" + sourceRecord.Id, sourceTraversedPath);
-                var sourceActivePath = sourceTraversedPath.Split(',').Select(item => new Guid(item)).ToList();
+                var sourceActivePath = (sourceTraversedPath ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(item => new Guid(item)).ToList();
                 var targetActiveRecords = await Task.WhenAll(sourceActivePath.Select(part => RecordMappingCollection.Mapping.Map(new EntityReference("processstage", part), true)));
-                var targetActivePath = targetActiveRecords.Select(item => item.Id).ToList();
+                var targetActivePath = targetActiveRecords.Where(item => item != null).Select(item => item.Id).ToList();
                 targetActiveRecords = null;
                 var traversedPathStack = new Stack<Guid>(targetActivePath);
                 var culturelessDate = String.Join(",", targetActivePath.Select(id => id.ToString("D")));
@@ -521,7 +521,7 @@ namespace CrmToOnline.Processes
                             Tracing.Trace(nameof(newActiveStage), 3, TracingCategory.Values, correlationId + "_" + sourceRecord.Id, newActiveStage);
                             updateRecord["activestageid"] = newActiveStage;
 
-                            var newPath = String.Join(",", traversedPathStack.Select(item => item.ToString("D")));
+                            var newPath = String.Join(",", traversedPathStack.Reverse().Select(item => item.ToString("D")));
                             Tracing.Trace("newTraversedPath", 3, TracingCategory.Values, correlationId + "_" + sourceRecord.Id, newPath);
                             updateRecord["traversedpath"] = newPath;
 
