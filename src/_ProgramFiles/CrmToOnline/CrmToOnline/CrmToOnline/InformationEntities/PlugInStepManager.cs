@@ -297,7 +297,7 @@ namespace CrmToOnline.InformationEntities
             List<Guid> stepIds;
             lock (_stepLock)
             {
-                stepIds = _steps.Select(step => step.Id).ToList();
+                stepIds = _steps.Select(step => step.Id).Distinct().ToList();
             }
 
             await Task.WhenAll(stepIds.Select(StepCleanUp));
