@@ -25,7 +25,9 @@ namespace CrmToOnline
 
         public void ClearProcessControl()
         {
-            foreach (EntityTrackerControl ptc in ProgressPanel.Controls)
+            Control[] controls = new Control[ProgressPanel.Controls.Count];
+            ProgressPanel.Controls.CopyTo(controls, 0);
+            foreach (EntityTrackerControl ptc in controls)
             {
                 ptc.Dispose();
             }
