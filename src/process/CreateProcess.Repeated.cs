@@ -370,7 +370,7 @@ namespace CrmToOnline.Processes
                         && Configuration.DataMigration
                         && Configuration.OfflineusersMapping == "ignore")
                     {
-                        return null;
+                        break;
                     }
                     break;
                 case "contact":
