@@ -38,7 +38,7 @@ namespace CrmToOnline.ServerCalls
                         }));
                 }
 
-                return new[] {((index, 0), item)};
+                return new[] {((index, item.Fault is ExecuteTransactionFault transactionFault ? transactionFault.FaultedRequestIndex : 0), item)};
             });
 
             Responses = listResponse.Join(listRequest, res => res.Item1, req => req.Item1,
