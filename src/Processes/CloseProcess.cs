@@ -93,6 +93,8 @@ namespace CrmToOnline.Processes
 
             var addedPlugInSteps = await Task.WhenAll(_plugInSteps.CreateStep(CtoPlugInSteps.CreateClose20, _close.Close, _close.PlugInParameterName));
             Tracing.Trace("addedPlugInSteps", 1, TracingCategory.Values, Name, addedPlugInSteps);
+            try
+            {
 
             var sourceCloseMetadata = await _source.MetadataCache.GetEntityMetadata(_close.Close);
             var targetCloseMetadata = await _target.MetadataCache.GetEntityMetadata(_close.Close);
@@ -252,7 +254,11 @@ namespace CrmToOnline.Processes
             await _closeBatcher.Finish(_closeTracker);
             _closeTracker.Status = ProcessStatus.Finished;
 
-            await Task.WhenAll(addedPlugInSteps.Select(step => _plugInSteps.StepCleanUp(step.Id)));
+            }
+            finally
+            {
+                await Task.WhenAll(addedPlugInSteps.Select(step => _plugInSteps.StepCleanUp(step.Id)));
+            }
 
             Tracing.Trace("_errorOnClose", 1, TracingCategory.Values, Name, _errorOnClose);
             if (!_errorOnClose)
