@@ -135,6 +135,8 @@ namespace CrmToOnline.Processes
             EntityProgressTracker.Status = ProcessStatus.Running;
             await Stats.Start(_targetEntityName, _target, "Create");
 
+            try
+            {
             if (_isUserEntity ?? EntityInformationCollection.Source[_sourceEntityName]?.IsUserEntity == true)
             {
                 await CreateUserEntity();
@@ -143,8 +145,12 @@ namespace CrmToOnline.Processes
             {
                 await CreateEntity();
             }
-            //remove unnecessary steps
-            await Task.WhenAll(_usedSteps.Select(s => _plugInSteps.StepCleanUp(s.Id)));
+            }
+            finally
+            {
+                //remove unnecessary steps
+                await Task.WhenAll(_usedSteps.Select(s => _plugInSteps.StepCleanUp(s.Id)));
+            }
             Tracing.Trace("PlugIn Steps removed", 1, TracingCategory.Controllflow, correlationId);
             Tracing.Trace("_createErrorCount", 1, TracingCategory.Values, correlationId, _createErrorCount);
             Tracing.Trace("_maxErrors", 1, TracingCategory.Values, correlationId, _maxErrors);
