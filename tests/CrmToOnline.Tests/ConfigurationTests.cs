@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Xunit;
 using static CrmToOnline.Config;
 
@@ -30,6 +34,22 @@ namespace CrmToOnline.Tests
             // the default categories (All) are shown selected, and reloading keeps them traced
             Assert.Equal(categories.Items.Count, categories.SelectedIndices.Count);
             Assert.NotEqual(0, (int)Configuration.TracingCategories);
+        }
+
+        [Fact]
+        public Task AFallBackUserTakenOutOfTheFileIsGoneAfterReload()
+        {
+            var fallBackUser = Guid.NewGuid();
+            return RuleSupport.WithConfiguration($"<FallBackUserId>{fallBackUser}</FallBackUserId>", () =>
+            {
+                Assert.Equal(fallBackUser, Configuration.FallBackUser);
+                var file = XDocument.Parse(File.ReadAllText(ConfigFilePath));
+                file.Descendants("FallBackUserId").Remove();
+                File.WriteAllText(ConfigFilePath, file.ToString());
+                Configuration.Load();
+                Assert.Equal(Guid.Empty, Configuration.FallBackUser);
+                return Task.CompletedTask;
+            });
         }
     }
 }

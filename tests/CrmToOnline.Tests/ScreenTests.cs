@@ -77,6 +77,37 @@ namespace CrmToOnline.Tests
         }
 
         [Fact]
+        public void LoginsTypedIntoEmptyFieldsEnableStart()
+        {
+            var (sourceUrl, targetUrl) = Harness.FreshOrganizations("typed");
+            (Configuration.SourceCredentials, Configuration.TargetCredentials) = (null, null);
+            var start = Harness.Form.Panels[CtoStage.Start];
+            var login = Find<LoginControl>(start, "LoginControl");
+            var startButton = Find<Button>(start, "StartButton");
+            ShowStart();
+            // a configuration without logins, as on a first start: Start is off; then each field typed and left in turn
+            OnUi(() =>
+            {
+                login.PopulateFieldsFromConfig();
+                startButton.Enabled = false;
+                foreach (var (side, url) in new[] { ("Source", sourceUrl), ("Target", targetUrl) })
+                {
+                    Type(Find<TextBox>(login, $"Url{side}TextBox"), url);
+                    Find<ComboBox>(login, $"AuthType{side}ComboBox").SelectedItem = "Online-ClientSecret";
+                    Type(Find<TextBox>(login, $"UserName{side}TextBox"), "cto");
+                    Type(Find<TextBox>(login, $"Password{side}TextBox"), "secret");
+                }
+            });
+            Wait(() => startButton.Enabled, "Start stays disabled");
+        }
+
+        private static void Type(TextBox box, string text)
+        {
+            box.Text = text;
+            typeof(Control).GetMethod("OnLeave", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { EventArgs.Empty });
+        }
+
+        [Fact]
         public async Task TheLicenceButtonOpensTheLicenceDialogThatRefusesAPastedKey()
         {
             var (_, targetUrl) = Harness.FreshOrganizations("licence");

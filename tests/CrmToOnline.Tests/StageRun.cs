@@ -26,6 +26,7 @@ namespace CrmToOnline.Tests
         public PlugInStepManager PlugInSteps { get; private set; }
         public Counter Counter { get; private set; }
         public ProcessEndInformation PreCheckEnd { get; } = new ProcessEndInformation();
+        public (EntityMetadata[] source, EntityMetadata[] target) Metadata => (_sourceMetadata, _targetMetadata);
 
         /// <summary>Logs in to a fresh pair of organizations and runs the pre-check.</summary>
         public static async Task<StageRun> PreCheckAsync(string name)

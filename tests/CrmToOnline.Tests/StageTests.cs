@@ -16,6 +16,10 @@ namespace CrmToOnline.Tests
         private static readonly Guid Fabrikam = new Guid("00000000-0000-0000-0010-000000000002");
         private static readonly Guid JohnSmith = new Guid("00000000-0000-0000-0011-000000000001");
         private static readonly Guid Relaunch = new Guid("00000000-0000-0000-0012-000000000001");
+        private static readonly Guid Upgrade = new Guid("00000000-0000-0000-0012-000000000002");
+        private static readonly Guid ProjectProcess = new Guid("00000000-0000-0000-0020-000000000001");
+        private static readonly Guid Plan = new Guid("00000000-0000-0000-0021-000000000001");
+        private static readonly Guid Deliver = new Guid("00000000-0000-0000-0021-000000000002");
         private static readonly Guid Case = new Guid("00000000-0000-0000-0013-000000000001");
         private static readonly Guid SecondUser = new Guid("00000000-0000-0000-0003-000000000002");
 
@@ -108,9 +112,14 @@ namespace CrmToOnline.Tests
             Config.Configuration.TransferBpfInstancess = true;
             try
             {
-                using (var run = await (await StageRun.PreCheckAsync("close")).Through(CtoStage.Close))
+                using (var run = await StageRun.PreCheckAsync("close"))
                 {
-                    Assert.Contains((await Records(run.Target, "new_projectprocess")), instance => instance.GetAttributeValue<EntityReference>("bpf_new_projectid")?.Id == Relaunch);
+                    // a second instance that has not left its first stage yet: no traversed path
+                    await run.Source.Execute(new CreateRequest { Target = new Entity("new_projectprocess") { ["name"] = "Project Process", ["bpf_new_projectid"] = new EntityReference("new_project", Upgrade), ["processid"] = new EntityReference("workflow", ProjectProcess), ["activestageid"] = new EntityReference("processstage", Plan) } });
+                    await run.Through(CtoStage.Close);
+                    var instances = await Records(run.Target, "new_projectprocess");
+                    Assert.Equal($"{Plan},{Deliver}", instances.Single(instance => instance.GetAttributeValue<EntityReference>("bpf_new_projectid")?.Id == Relaunch).GetAttributeValue<string>("traversedpath"));
+                    Assert.Contains(instances, instance => instance.GetAttributeValue<EntityReference>("bpf_new_projectid")?.Id == Upgrade);
                     var incident = (await Records(run.Target, "incident")).Single(item => item.Id == Case);
                     Assert.Equal(1, incident.GetAttributeValue<OptionSetValue>("statecode").Value);
                     Assert.Contains((await Records(run.Target, "incidentresolution")), resolution => resolution.GetAttributeValue<EntityReference>("incidentid")?.Id == Case);
