@@ -19,9 +19,9 @@ namespace CrmToOnline
         public async Task<QueryExpression> GetQuery(QueryType queryType, CrmConnection? connection = null, params string[] values)
         {
             var correlationId = $"{queryType}";
-            _tacing.Trace("Start", 1, TracingCategory.Timing, correlationId);
-            _tacing.Trace("queryType", 1, TracingCategory.Parameters, correlationId, queryType);
-            _tacing.Trace("values", 1, TracingCategory.Parameters, correlationId, values);
+            _tracing.Trace("Start", 1, TracingCategory.Timing, correlationId);
+            _tracing.Trace("queryType", 1, TracingCategory.Parameters, correlationId, queryType);
+            _tracing.Trace("values", 1, TracingCategory.Parameters, correlationId, values);
 
             var query = new QueryExpression
             {
@@ -738,13 +738,13 @@ namespace CrmToOnline
                     throw new ArgumentOutOfRangeException(nameof(queryType), queryType, null);
             }
 
-            _tacing.Trace("query", 1, TracingCategory.Results, correlationId, query);
-            _tacing.Trace("End", 1, TracingCategory.Timing, correlationId);
+            _tracing.Trace("query", 1, TracingCategory.Results, correlationId, query);
+            _tracing.Trace("End", 1, TracingCategory.Timing, correlationId);
 
             return query;
         }
 
-        private readonly CsvTracing _tacing = CsvTracing.Create(CtoStage.Start, "QueryGenerator", true);
+        private readonly CsvTracing _tracing = CsvTracing.Create(CtoStage.Start, "QueryGenerator", true);
         private QueryGenerator() { }
 
         public static QueryGenerator Generator { get; } = new();

@@ -456,9 +456,9 @@ namespace CrmToOnline.Connection
             Tracing.Trace("entityName", 3, TracingCategory.Parameters, correlationId, entityName);
             var metadata = await MetadataCache.GetEntityMetadata(entityName);
             Tracing.Trace("metadata", 3, TracingCategory.Parameters, correlationId, metadata);
-            var statuscodeMetadata = (StateAttributeMetadata)metadata.Attributes.FirstOrDefault(s => s.LogicalName == "statecode");
-            Tracing.Trace("statuscodeMetadata", 3, TracingCategory.Parameters, correlationId, statuscodeMetadata);
-            var defaultStateCode = statuscodeMetadata?.DefaultFormValue ?? 0;
+            var stateCodeMetadata = (StateAttributeMetadata)metadata.Attributes.FirstOrDefault(s => s.LogicalName == "statecode");
+            Tracing.Trace("stateCodeMetadata", 3, TracingCategory.Parameters, correlationId, stateCodeMetadata);
+            var defaultStateCode = stateCodeMetadata?.DefaultFormValue ?? 0;
             Tracing.Trace("defaultStateCode", 3, TracingCategory.Parameters, correlationId, defaultStateCode);
             Tracing.Trace("End", 3, TracingCategory.Timing, correlationId);
             return defaultStateCode;
@@ -478,8 +478,8 @@ namespace CrmToOnline.Connection
             Tracing.Trace("stateCode", 3, TracingCategory.Parameters, correlationId, stateCode);
             stateCode = stateCode ?? await GetDefaultStateCode(entityName);
             var metadata = await MetadataCache.GetEntityMetadata(entityName);
-            var statuscodeMetadata = metadata.Attributes.Where(s => s.LogicalName == "statecode").OfType<StateAttributeMetadata>().FirstOrDefault();
-            var defaultStatusCode = statuscodeMetadata?.OptionSet.Options.Where(option => option.Value == stateCode).Select(option => ((StateOptionMetadata)option).DefaultStatus).FirstOrDefault() ?? -1;
+            var stateCodeMetadata = metadata.Attributes.Where(s => s.LogicalName == "statecode").OfType<StateAttributeMetadata>().FirstOrDefault();
+            var defaultStatusCode = stateCodeMetadata?.OptionSet.Options.Where(option => option.Value == stateCode).Select(option => ((StateOptionMetadata)option).DefaultStatus).FirstOrDefault() ?? -1;
             Tracing.Trace("defaultStatusCode", 3, TracingCategory.Parameters, correlationId, defaultStatusCode);
             Tracing.Trace("End", 3, TracingCategory.Timing, correlationId);
             return defaultStatusCode;

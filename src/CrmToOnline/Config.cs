@@ -138,9 +138,9 @@ namespace CrmToOnline
           }
           else
           {
-            var errorThumbName = $"Invalid {nameof(LogFolder)}: {exceptionLogFolder}";
-            _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, exceptionLogFolder);
-            ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+            var errorMessage = $"Invalid {nameof(LogFolder)}: {exceptionLogFolder}";
+            _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, exceptionLogFolder);
+            ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
             ErrorOnLoad = true;
           }
         }
@@ -158,18 +158,18 @@ namespace CrmToOnline
             var sourceUser = sourceUserAttribute?.Value;
             if (!Guid.TryParse(sourceUser, out var sourceGuid))
             {
-              var errorThumbName = $"Invalid Guid in UserMapping Source Guid '{sourceUser}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, sourceUser);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Guid in UserMapping Source Guid '{sourceUser}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, sourceUser);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
               continue;
             }
             var targetUser = targetUserAttribute?.Value;
             if (!Guid.TryParse(targetUser, out var targetGuid))
             {
-              var errorThumbName = $"Invalid Guid in UserMapping target Guid '{targetUser}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, targetUser);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Guid in UserMapping target Guid '{targetUser}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, targetUser);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
               continue;
             }
@@ -206,9 +206,9 @@ namespace CrmToOnline
         var fallBackUserId = config.Descendants("FallBackUserId").FirstOrDefault()?.Value;
         if (!string.IsNullOrWhiteSpace(fallBackUserId) && !Guid.TryParse(fallBackUserId, out FallBackUser))
         {
-          var errorThumbName = $"Invalid Guid in FallBackUser Guid '{fallBackUserId}'";
-          _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, fallBackUserId);
-          ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+          var errorMessage = $"Invalid Guid in FallBackUser Guid '{fallBackUserId}'";
+          _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, fallBackUserId);
+          ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
           ErrorOnLoad = true;
         }
         _tracing.Trace(nameof(FallBackUser), 1, TracingCategory.Values, id, FallBackUser);
@@ -241,9 +241,9 @@ namespace CrmToOnline
             var match = regex.Match(item);
             if (!match.Success)
             {
-              var errorThumbName = $"Invalid Exclude Attribute '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Exclude Attribute '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else
@@ -266,9 +266,9 @@ namespace CrmToOnline
             }
             else
             {
-              var errorThumbName = $"Invalid Query Type '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Query Type '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
           }
@@ -284,9 +284,9 @@ namespace CrmToOnline
           {
             if (!Guid.TryParse(item, out var value))
             {
-              var errorThumbName = $"Invalid Guid '{item}' in ActivePlugInSteps";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Guid '{item}' in ActivePlugInSteps";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else if (!ActivePlugInSteps.Contains(value))
@@ -306,9 +306,9 @@ namespace CrmToOnline
           {
             if (!Guid.TryParse(item, out var value))
             {
-              var errorThumbName = $"Invalid Guid '{item}' in ActiveWorkflows";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Guid '{item}' in ActiveWorkflows";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else if (!ActiveWorkflows.Contains(value))
@@ -331,9 +331,9 @@ namespace CrmToOnline
             var match = regex.Match(item);
             if (!match.Success)
             {
-              var errorThumbName = $"Invalid Attribute Mapping '{item.Trim()}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Attribute Mapping '{item.Trim()}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else
@@ -362,9 +362,9 @@ namespace CrmToOnline
             var match = regex.Match(item);
             if (!match.Success)
             {
-              var errorThumbName = $"Invalid Entity Mapping '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid Entity Mapping '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else
@@ -389,9 +389,9 @@ namespace CrmToOnline
             var match = regex.Match(item);
             if (!match.Success)
             {
-              var errorThumbName = $"Invalid RelationShip Mapping '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid RelationShip Mapping '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else
@@ -415,9 +415,9 @@ namespace CrmToOnline
             var match = regex.Match(item);
             if (!match.Success)
             {
-              var errorThumbName = $"Invalid DateTime Conversion '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid DateTime Conversion '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
             else
@@ -425,9 +425,9 @@ namespace CrmToOnline
               var conversionRuleValue = match.Groups[3].Value;
               if (!Enum.TryParse(conversionRuleValue, out DateTimeConversionRule conversionRule))
               {
-                var errorThumbName = $"Invalid DateTime Conversion Rule '{conversionRuleValue}'";
-                _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, conversionRuleValue);
-                ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+                var errorMessage = $"Invalid DateTime Conversion Rule '{conversionRuleValue}'";
+                _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, conversionRuleValue);
+                ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
                 ErrorOnLoad = true;
               }
               else
@@ -526,25 +526,25 @@ namespace CrmToOnline
             var values = item.Split(',');
             if (values.Length != 3)
             {
-              var errorThumbName = $"Invalid batchSize Override '{item}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid batchSize Override '{item}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
               continue;
             }
             if (!int.TryParse(values[1], out var size))
             {
-              var errorThumbName = $"Invalid batchSize '{values[1]}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid batchSize '{values[1]}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
               size = BatchSize;
             }
             if (!int.TryParse(values[2], out var tasks))
             {
-              var errorThumbName = $"Invalid task count '{values[2]}'";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Invalid task count '{values[2]}'";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
               tasks = ParallelExecuteMultiples;
             }
@@ -555,9 +555,9 @@ namespace CrmToOnline
             }
             else
             {
-              var errorThumbName = $"Duplicate BatchSize override {entityName}";
-              _tracing.Trace(errorThumbName, 1, TracingCategory.Error, id, item);
-              ErrorLog.AddError(new CtoError(errorThumbName) { RequestName = "Config" });
+              var errorMessage = $"Duplicate BatchSize override {entityName}";
+              _tracing.Trace(errorMessage, 1, TracingCategory.Error, id, item);
+              ErrorLog.AddError(new CtoError(errorMessage) { RequestName = "Config" });
               ErrorOnLoad = true;
             }
           }

@@ -250,9 +250,8 @@ namespace CrmToOnline.InformationEntities
                 if (attribute.Key == sourcePrimaryAttributeName)
                     continue;
 
-                const bool snake = false;
                 string attributeName =
-                    Configuration.MapAttribute(record.LogicalName, targetEntityName, attribute.Key, snake);
+                    Configuration.MapAttribute(record.LogicalName, targetEntityName, attribute.Key, fallBack: false);
                 if (attributeName == null)
                     continue;
 
@@ -261,8 +260,8 @@ namespace CrmToOnline.InformationEntities
                     case EntityReference sourceReference:
                         mappedRecord[attributeName] = await Configuration.MapEntityReference(sourceReference, true);
                         break;
-                    case EntityCollection sourcEntityCollection:
-                        mappedRecord[attributeName] = await MapReferencesInCollectionRecordsAttributes(sourcEntityCollection);
+                    case EntityCollection sourceEntityCollection:
+                        mappedRecord[attributeName] = await MapReferencesInCollectionRecordsAttributes(sourceEntityCollection);
                         break;
                     default:
                         mappedRecord[attributeName] = attribute.Value;

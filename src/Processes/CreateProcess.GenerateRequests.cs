@@ -320,9 +320,9 @@ namespace CrmToOnline.Processes
 			Tracing.Trace("notCreatableAttributes", 3, TracingCategory.Values, operationId, notCreatableAttributes);
 			List<string> attributesToRemove = filteredTargetRecord.Attributes.Keys.Where((attr) => notCreatableAttributes.Contains(attr)).ToList();
 			Tracing.Trace("attributesToRemove", 3, TracingCategory.Values, operationId, attributesToRemove);
-			foreach (var attributesool in attributesToRemove)
+			foreach (var attributeName in attributesToRemove)
 			{
-				filteredTargetRecord.Attributes.Remove(attributesool);
+				filteredTargetRecord.Attributes.Remove(attributeName);
 			}
 			Tracing.Trace("filteredTargetRecord", 3, TracingCategory.Values, operationId, filteredTargetRecord);
 

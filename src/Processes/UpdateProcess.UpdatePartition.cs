@@ -22,16 +22,16 @@ namespace CrmToOnline.Processes
     {
         protected async Task UpdatePartition(QueryExpression sourceQuery, List<(ChangeInformation, ChangeInformation)> referencePartition)
         {
-            var logGuid = $"{_sourceEntityName}-{_targetEntityName}_{_random.Next(1000,9999)}";
+            var correlationId = $"{_sourceEntityName}-{_targetEntityName}_{_random.Next(1000,9999)}";
 
-            Tracing.Trace("Start", 1, TracingCategory.Timing, logGuid);
+            Tracing.Trace("Start", 1, TracingCategory.Timing, correlationId);
 
             EntityMetadata sourceEntityMetadata =
                 await _source.MetadataCache.GetEntityMetadata(_sourceEntityName);
             EntityMetadata targetEntityMetadata =
                 await _target.MetadataCache.GetEntityMetadata(_targetEntityName);
 
-            Tracing.Trace("sourceQuery", 1, TracingCategory.Values, logGuid, sourceQuery);
+            Tracing.Trace("sourceQuery", 1, TracingCategory.Values, correlationId, sourceQuery);
 
             //get source records
             List<Entity> sourceRecords = await _source.RetrieveRecords(
@@ -43,7 +43,7 @@ namespace CrmToOnline.Processes
                     cr.Item1.Id) //file guids as fallback for modifiedon query, if source has no modifiedon attribute
             );
 
-            Tracing.Trace("sourceRecords", 1, TracingCategory.Values, logGuid, sourceRecords);
+            Tracing.Trace("sourceRecords", 1, TracingCategory.Values, correlationId, sourceRecords);
 
             _getSourceTracker.IncrementCurrent(sourceRecords.Count);
 
@@ -51,7 +51,7 @@ namespace CrmToOnline.Processes
                     reference => reference.Item1.Id, (sourceRecord, reference) => (sourceRecord, reference.Item1, reference.Item2))
                 .ToList();
 
-            Tracing.Trace("collectionCombination", 1, TracingCategory.Values, logGuid, collectionCombination);
+            Tracing.Trace("collectionCombination", 1, TracingCategory.Values, correlationId, collectionCombination);
 
             //preprocessed data
             var parentIndex = new Dictionary<EntityReference, (int, bool)>();
@@ -67,7 +67,7 @@ namespace CrmToOnline.Processes
             switch (_targetEntityName)
             {
                 case "entitlementchannel":
-                    parentEntitlementInfo = await GetTargetEntitlementInfo(sourceRecords, "entitlementid", logGuid);
+                    parentEntitlementInfo = await GetTargetEntitlementInfo(sourceRecords, "entitlementid", correlationId);
                     break;
 
                 case "incident":
@@ -82,7 +82,7 @@ namespace CrmToOnline.Processes
                         maxRemainingTerms = remainingTermsMetaData.MaxValue.Value;
                     }
 
-                    Tracing.Trace("Checking contact and accounts", 1, TracingCategory.Controllflow, logGuid);
+                    Tracing.Trace("Checking contact and accounts", 1, TracingCategory.Controllflow, correlationId);
 
                     string primarycontactidAttributeName = Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "primarycontactid");
 
@@ -113,9 +113,9 @@ namespace CrmToOnline.Processes
                         item => item.Id,
                         item => item.GetAttributeValue<EntityReference>("parentcustomerid"));
 
-                    Tracing.Trace("contactAccounts", 1, TracingCategory.Values, logGuid, contactAccounts);
+                    Tracing.Trace("contactAccounts", 1, TracingCategory.Values, correlationId, contactAccounts);
 
-                    parentEntitlementInfo = await GetTargetEntitlementInfo(sourceRecords, "entitlementid", logGuid);
+                    parentEntitlementInfo = await GetTargetEntitlementInfo(sourceRecords, "entitlementid", correlationId);
 
                     break;
 
@@ -137,14 +137,14 @@ namespace CrmToOnline.Processes
                         Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "customerid");
 
-                    Tracing.Trace("customerAttributeName", 1, TracingCategory.Values, logGuid, customerAttributeName);
+                    Tracing.Trace("customerAttributeName", 1, TracingCategory.Values, correlationId, customerAttributeName);
 
                     var billToCustomerAttributeName =
                         Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "billingcustomerid");
 
                     Tracing.Trace("billToCustomerAttributeName", 1, TracingCategory.Values,
-                        logGuid, billToCustomerAttributeName);
+                        correlationId, billToCustomerAttributeName);
 
                     var customerReferences = new List<EntityReference>();
 
@@ -163,7 +163,7 @@ namespace CrmToOnline.Processes
                         customerReferences.Add(customerReference);
                     }
 
-                    Tracing.Trace("customerReferences", 1, TracingCategory.Values, logGuid, customerReferences);
+                    Tracing.Trace("customerReferences", 1, TracingCategory.Values, correlationId, customerReferences);
 
                     var billToCustomerReferences = new List<EntityReference>();
 
@@ -187,11 +187,11 @@ namespace CrmToOnline.Processes
                         .Distinct()
                         .ToLookup(reference => reference.LogicalName, reference => reference.Id);
 
-                    Tracing.Trace("customerLookup", 1, TracingCategory.Values, logGuid, customerLookup);
+                    Tracing.Trace("customerLookup", 1, TracingCategory.Values, correlationId, customerLookup);
 
                     foreach (var customerGroup in customerLookup)
                     {
-                        Tracing.Trace("customerGroup", 1, TracingCategory.Values, logGuid, customerGroup);
+                        Tracing.Trace("customerGroup", 1, TracingCategory.Values, correlationId, customerGroup);
 
                         QueryExpression customerTargetQuery =
                             await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes,
@@ -205,7 +205,7 @@ namespace CrmToOnline.Processes
                             .Select(@record => @record.ToEntityReference()));
                     }
 
-                    Tracing.Trace("inactiveCustomers", 1, TracingCategory.Values, logGuid, inactiveCustomers);
+                    Tracing.Trace("inactiveCustomers", 1, TracingCategory.Values, correlationId, inactiveCustomers);
 
                     break;
 
@@ -214,7 +214,7 @@ namespace CrmToOnline.Processes
                         Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName,
                             "contractid");
 
-                    Tracing.Trace("contractAttribute", 1, TracingCategory.Values, logGuid, contractAttribute);
+                    Tracing.Trace("contractAttribute", 1, TracingCategory.Values, correlationId, contractAttribute);
 
                     var contractReferences = new List<EntityReference>();
 
@@ -234,7 +234,7 @@ namespace CrmToOnline.Processes
                     }
 
                     contractReferences = contractReferences.Distinct().ToList();
-                    Tracing.Trace("contractReferences", 1, TracingCategory.Values, logGuid, contractReferences);
+                    Tracing.Trace("contractReferences", 1, TracingCategory.Values, correlationId, contractReferences);
 
                     QueryExpression contractQuery =
                         await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes,
@@ -249,17 +249,17 @@ namespace CrmToOnline.Processes
 
                     foreach (Entity contract in contractRecords)
                     {
-                        Tracing.Trace("contract", 5, TracingCategory.Values, logGuid, contract);
+                        Tracing.Trace("contract", 5, TracingCategory.Values, correlationId, contract);
 
                         if (!contract.Contains("activeon") || !contract.Contains("expireson"))
                         {
-                            Tracing.Trace("Contract missing start or end", 3, TracingCategory.Values, logGuid, contract);
+                            Tracing.Trace("Contract missing start or end", 3, TracingCategory.Values, correlationId, contract);
                             continue;
                         }
 
                         if (contractDates.ContainsKey(contract.Id))
                         {
-                            Tracing.Trace("Duplicate contract", 3, TracingCategory.Values, logGuid, contract);
+                            Tracing.Trace("Duplicate contract", 3, TracingCategory.Values, correlationId, contract);
                             continue;
                         }
 
@@ -270,7 +270,7 @@ namespace CrmToOnline.Processes
                             contract.GetAttributeValue<OptionSetValue>("statuscode")?.Value ?? 1);
                     }
 
-                    Tracing.Trace("contractDates", 1, TracingCategory.Values, logGuid, contractDates);
+                    Tracing.Trace("contractDates", 1, TracingCategory.Values, correlationId, contractDates);
 
                     break;
 
@@ -321,7 +321,7 @@ namespace CrmToOnline.Processes
                     }
 
                     targetParentReferences = targetParentReferences.Distinct().ToList();
-                    Tracing.Trace("targetParentReferences", 1, TracingCategory.Values, logGuid, targetParentReferences);
+                    Tracing.Trace("targetParentReferences", 1, TracingCategory.Values, correlationId, targetParentReferences);
 
                     if (targetParentReferences.Any())
                     {
@@ -330,7 +330,7 @@ namespace CrmToOnline.Processes
                         foreach (var targetParentLookup in targetParentsLookup)
                         {
                             var parentEntityName = targetParentLookup.Key;
-                            Tracing.Trace("parentEntityName", 1, TracingCategory.Values, logGuid, parentEntityName);
+                            Tracing.Trace("parentEntityName", 1, TracingCategory.Values, correlationId, parentEntityName);
 
                             var parentAttributes = new List<string>
                             {
@@ -348,7 +348,7 @@ namespace CrmToOnline.Processes
                                     QueryType.AllWithAttributes,
                                     parentAttributes.ToArray());
 
-                            Tracing.Trace("targetParentQuery", 2, TracingCategory.Values, logGuid,
+                            Tracing.Trace("targetParentQuery", 2, TracingCategory.Values, correlationId,
                                 targetParentQuery);
 
                             List<Entity> targetParentRecords = await _target.RetrieveRecords(
@@ -361,7 +361,7 @@ namespace CrmToOnline.Processes
                             foreach (Entity targetParentRecord in targetParentRecords)
                             {
                                 EntityReference targetParentReference = targetParentRecord.ToEntityReference();
-                                Tracing.Trace("targetParentReference", 5, TracingCategory.Values, logGuid,
+                                Tracing.Trace("targetParentReference", 5, TracingCategory.Values, correlationId,
                                     targetParentReference);
 
                                 int? targetParentStatus =
@@ -369,13 +369,13 @@ namespace CrmToOnline.Processes
                                         .GetAttributeValue<OptionSetValue>("statuscode")
                                         ?.Value;
 
-                                Tracing.Trace("status", 5, TracingCategory.Values, logGuid, targetParentStatus);
+                                Tracing.Trace("status", 5, TracingCategory.Values, correlationId, targetParentStatus);
 
                                 bool targetParentIsPriceLocked =
                                     targetParentRecord
                                         .GetAttributeValue<bool>("ispricelocked");
 
-                                Tracing.Trace("isPriceLocked", 5, TracingCategory.Values, logGuid,
+                                Tracing.Trace("isPriceLocked", 5, TracingCategory.Values, correlationId,
                                     targetParentIsPriceLocked);
 
                                 if (!parentIndex.ContainsKey(targetParentReference))
@@ -386,7 +386,7 @@ namespace CrmToOnline.Processes
                             }
                         }
                     }
-                    Tracing.Trace("parentIndex", 1, TracingCategory.Values, logGuid, parentIndex);
+                    Tracing.Trace("parentIndex", 1, TracingCategory.Values, correlationId, parentIndex);
 
                     break;
 
@@ -420,7 +420,7 @@ namespace CrmToOnline.Processes
                     }
 
                     targetMetricReferences = targetMetricReferences.Distinct().ToList();
-                    Tracing.Trace("targetMetricReferences", 1, TracingCategory.Values, logGuid, targetMetricReferences);
+                    Tracing.Trace("targetMetricReferences", 1, TracingCategory.Values, correlationId, targetMetricReferences);
 
                     var parentGoalAssociationReferences = new List<(EntityReference, EntityReference)>();
 
@@ -428,7 +428,7 @@ namespace CrmToOnline.Processes
                     {
                         QueryExpression targetGoalInfoQuery = await QueryGenerator.Generator.GetQuery(QueryType.MetricWithInactiveGoals);
 
-                        Tracing.Trace("targetMetricsQuery", 2, TracingCategory.Values, logGuid, targetGoalInfoQuery);
+                        Tracing.Trace("targetMetricsQuery", 2, TracingCategory.Values, correlationId, targetGoalInfoQuery);
 
                         List<Entity> targetGoalInfoRecords = await _target.RetrieveRecords(
                             targetGoalInfoQuery,
@@ -445,14 +445,14 @@ namespace CrmToOnline.Processes
                                 continue;
                             }
                             var targetMetricReference = targetGoalInfoRecord.ToEntityReference();
-                            Tracing.Trace("targetMetricReference", 5, TracingCategory.Values, logGuid, targetMetricReference);
+                            Tracing.Trace("targetMetricReference", 5, TracingCategory.Values, correlationId, targetMetricReference);
 
                             var targetGoalReference =
                                 new EntityReference(
                                     "goal",
                                     (Guid)targetGoalInfoRecord.GetAttributeValue<AliasedValue>("Goal.goalid")
                                         .Value);
-                            Tracing.Trace("targetGoalReference", 5, TracingCategory.Values, logGuid, targetGoalReference);
+                            Tracing.Trace("targetGoalReference", 5, TracingCategory.Values, correlationId, targetGoalReference);
 
                             parentGoalAssociationReferences.Add((targetMetricReference, targetGoalReference));
                         }
@@ -463,22 +463,22 @@ namespace CrmToOnline.Processes
                                 item => item.Item2);
                     }
 
-                    Tracing.Trace("parentIndex", 1, TracingCategory.Values, logGuid, parentIndex);
+                    Tracing.Trace("parentIndex", 1, TracingCategory.Values, correlationId, parentIndex);
 
                     break;
             }
 
-            Tracing.Trace("Updating Records - Start", 1, TracingCategory.Controllflow, logGuid);
+            Tracing.Trace("Updating Records - Start", 1, TracingCategory.Controllflow, correlationId);
             //loop through all records to update
             foreach ((Entity sourceRecord, ChangeInformation sourceChangeInfo, ChangeInformation targetChangeInfo) in collectionCombination)
             {
-                Tracing.Trace("sourceRecord", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", sourceRecord);
-                Tracing.Trace("sourceInfo", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", sourceChangeInfo);
+                Tracing.Trace("sourceRecord", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", sourceRecord);
+                Tracing.Trace("sourceInfo", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", sourceChangeInfo);
 
                 Entity updateRecord = await RecordMappingCollection.Mapping.MapAttributesAndReferences(sourceRecord,
                     _targetEntityName, sourceEntityMetadata.PrimaryIdAttribute);
 
-                Tracing.Trace("updateRecord", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateRecord);
+                Tracing.Trace("updateRecord", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateRecord);
 
                 if (updateRecord == null)
                 {
@@ -515,7 +515,7 @@ namespace CrmToOnline.Processes
                                 updateRecord.Attributes.Remove(attribute)
                         );
 
-                    Tracing.Trace("updateRecord - Post Remove NotUpdateableAttributes", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateRecord);
+                    Tracing.Trace("updateRecord - Post Remove NotUpdateableAttributes", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateRecord);
 
                     switch (_targetEntityName)
                     {
@@ -523,7 +523,7 @@ namespace CrmToOnline.Processes
                             if (updateRecord.Contains("parentroleid"))
                             {
                                 //child role -> ignore
-                                Tracing.Trace("Role is inherited, skipping", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("Role is inherited, skipping", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 _updateTracker.IncrementCurrent();
                                 continue;
                             }
@@ -535,7 +535,7 @@ namespace CrmToOnline.Processes
                                 if (roleTemplateId == EntityInformationCollection.AdminRoleTemplateGuid ||
                                     roleTemplateId == EntityInformationCollection.SupportUserRoleTemplateGuid)
                                 {
-                                    Tracing.Trace("Role is Support User or Admin, skipping", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                    Tracing.Trace("Role is Support User or Admin, skipping", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                     _updateTracker.IncrementCurrent();
                                     continue;
                                 }
@@ -546,7 +546,7 @@ namespace CrmToOnline.Processes
                         case "team":
                             if (updateRecord.GetAttributeValue<bool>("isdefault"))
                             {
-                                Tracing.Trace($"Record with id {sourceRecord.Id} is default team in target, removing name", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace($"Record with id {sourceRecord.Id} is default team in target, removing name", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 updateRecord.Attributes.Remove("name");
                             }
 
@@ -556,7 +556,7 @@ namespace CrmToOnline.Processes
                             if (updateRecord.Contains("exchangerate") &&
                                 await _target.IsBaseCurrency(updateRecord.ToEntityReference(), HandleRetryExecution))
                             {
-                                Tracing.Trace($"Record with id  {sourceRecord.Id} is basecurrency in target, removing exchange rate", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace($"Record with id  {sourceRecord.Id} is basecurrency in target, removing exchange rate", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 updateRecord.Attributes.Remove("exchangerate");
                             }
 
@@ -565,7 +565,7 @@ namespace CrmToOnline.Processes
                         case "businessunit":
                             if (!updateRecord.Contains("parentbusinessunitid") || updateRecord["parentbusinessunitid"] == null)
                             {
-                                Tracing.Trace($"Record with id  {sourceRecord.Id} is root businessunit in target, removing isdisabled", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace($"Record with id  {sourceRecord.Id} is root businessunit in target, removing isdisabled", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 updateRecord.Attributes.Remove("isdisabled");
                             }
 
@@ -576,7 +576,7 @@ namespace CrmToOnline.Processes
 
                             if (operatorCode != 1 && operatorCode != 2)
                             {
-                                Tracing.Trace($"Record with id  {sourceRecord.Id} invalid operatorcode, removing operatorparam", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace($"Record with id  {sourceRecord.Id} invalid operatorcode, removing operatorparam", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 updateRecord.Attributes.Remove("operatorparam");
                             }
 
@@ -620,7 +620,7 @@ namespace CrmToOnline.Processes
 
                                 EntityProgressTracker.Alert(await errorResponse.ToString(true));
 
-                                Tracing.Trace(await errorResponse.ToString(true), 1, TracingCategory.Error, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace(await errorResponse.ToString(true), 1, TracingCategory.Error, $"{correlationId}_{sourceRecord.Id}");
 
                                 ErrorLog.AddError(errorResponse);
 
@@ -634,7 +634,7 @@ namespace CrmToOnline.Processes
                                 continue;
                             }
 
-                            Tracing.Trace("Checking ispricelocked on parent record", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                            Tracing.Trace("Checking ispricelocked on parent record", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                             string[] parentIdFields = {
                                 "quoteid",
@@ -648,20 +648,20 @@ namespace CrmToOnline.Processes
                                 .Select(item => (EntityReference)item.Value)
                                 .FirstOrDefault();
 
-                            Tracing.Trace("parentReference", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", parentReference);
+                            Tracing.Trace("parentReference", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", parentReference);
 
                             if (parentReference == null || !parentIndex.ContainsKey(parentReference))
                             {
                                 //Parent not found on target -> must be created -> update possible
-                                Tracing.Trace("Parent not found. Newly created record -> no need to unlock pricing or setstate.", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("Parent not found. Newly created record -> no need to unlock pricing or setstate.", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                                 break;
                             }
 
                             (int parentStatus, bool isParentPriceLocked) = parentIndex[parentReference];
 
-                            Tracing.Trace("parentStatus", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", parentStatus);
-                            Tracing.Trace("isParentPriceLocked", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", isParentPriceLocked);
+                            Tracing.Trace("parentStatus", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", parentStatus);
+                            Tracing.Trace("isParentPriceLocked", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", isParentPriceLocked);
 
                             //not price locked and not closed
                             if (!isParentPriceLocked && parentStatus == 1)
@@ -699,7 +699,7 @@ namespace CrmToOnline.Processes
 
                                 if (await pricingUnlockedChannel.Contains(parentReference))
                                 {
-                                    Tracing.Trace("parent pricing has already been unlocked", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                    Tracing.Trace("parent pricing has already been unlocked", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                     break;
                                 }
 
@@ -730,7 +730,7 @@ namespace CrmToOnline.Processes
                                 await pricingUnlockedChannel.Add(parentReference);
                             }
 
-                            Tracing.Trace("preMessages - Post unlock Pricing", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", preMessages);
+                            Tracing.Trace("preMessages - Post unlock Pricing", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", preMessages);
 
                             break;
 
@@ -784,42 +784,42 @@ namespace CrmToOnline.Processes
                                 }
                             }
 
-                            Tracing.Trace("Checking primarycontact account", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                            Tracing.Trace("Checking primarycontact account", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                             EntityReference primaryContactReference =
                                 updateRecord.GetAttributeValue<EntityReference>("primarycontactid");
 
-                            Tracing.Trace("primaryContact", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", primaryContactReference);
+                            Tracing.Trace("primaryContact", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", primaryContactReference);
 
                             EntityReference incidentCustomerReference =
                                 updateRecord.GetAttributeValue<EntityReference>("customerid");
 
-                            Tracing.Trace("incidentCustomer", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", incidentCustomerReference);
+                            Tracing.Trace("incidentCustomer", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", incidentCustomerReference);
 
                             if (primaryContactReference == null || incidentCustomerReference == null)
                             {
-                                Tracing.Trace("no contact or no customer", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("no contact or no customer", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 break;
                             }
 
                             if (!contactAccounts.ContainsKey(primaryContactReference.Id))
                             {
-                                Tracing.Trace("could not find contact account", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("could not find contact account", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 break;
                             }
 
                             EntityReference contactAccount = contactAccounts[primaryContactReference.Id];
 
-                            Tracing.Trace("contactAccount", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", contactAccount);
+                            Tracing.Trace("contactAccount", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", contactAccount);
 
                             if (incidentCustomerReference.LogicalName == contactAccount?.LogicalName &&
                                 incidentCustomerReference.Id == contactAccount?.Id)
                             {
-                                Tracing.Trace("Contact account equals customer", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("Contact account equals customer", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 break;
                             }
 
-                            Tracing.Trace("changing contact account to customer and back again", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                            Tracing.Trace("changing contact account to customer and back again", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                             preMessages.Add(new UpdateRequest
                             {
@@ -829,7 +829,7 @@ namespace CrmToOnline.Processes
                                 }
                             });
 
-                            Tracing.Trace("preMessages - Post primarycontact account Check", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", preMessages);
+                            Tracing.Trace("preMessages - Post primarycontact account Check", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", preMessages);
 
                             postMessages.Add(new UpdateRequest
                             {
@@ -839,13 +839,13 @@ namespace CrmToOnline.Processes
                                 }
                             });
 
-                            Tracing.Trace("postMessages - Post primarycontact account Check", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", postMessages);
+                            Tracing.Trace("postMessages - Post primarycontact account Check", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", postMessages);
 
                             break;
 
                         case "systemuser":
 
-                            Tracing.Trace("Filtering attributes", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                            Tracing.Trace("Filtering attributes", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                             string[] allowedAttributes = {"businessunitid", "parentsystemuserid", "positionid"};
 
@@ -853,31 +853,31 @@ namespace CrmToOnline.Processes
                             {
                                 foreach (var attributeName in updateRecord.Attributes.Keys.ToList())
                                 {
-                                    Tracing.Trace("attributeName", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", attributeName);
+                                    Tracing.Trace("attributeName", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", attributeName);
 
                                     if (!allowedAttributes.Contains(attributeName))
                                     {
                                         updateRecord.Attributes.Remove(attributeName);
-                                        Tracing.Trace("attribute removed", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                        Tracing.Trace("attribute removed", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                         continue;
                                     }
                                     var targetValue = targetChangeInfo?.GetExtendedAttribute<EntityReference>(attributeName);
 
-                                    Tracing.Trace("targetValue", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", targetValue);
+                                    Tracing.Trace("targetValue", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", targetValue);
 
                                     if (targetValue == null)
                                     {
-                                        Tracing.Trace("no target Value -> keep", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                        Tracing.Trace("no target Value -> keep", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                         continue;
                                     }
 
                                     var updateValue = updateRecord.GetAttributeValue<EntityReference>(attributeName);
 
-                                    Tracing.Trace("updateValue", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateValue);
+                                    Tracing.Trace("updateValue", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateValue);
 
                                     if (updateValue?.Id == targetValue.Id)
                                     {
-                                        Tracing.Trace("update value equals target value -> attribute removed", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                        Tracing.Trace("update value equals target value -> attribute removed", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                         updateRecord.Attributes.Remove(attributeName);
                                     }
                                 }
@@ -886,16 +886,16 @@ namespace CrmToOnline.Processes
                             {
                                 foreach (var attributeName in allowedAttributes)
                                 {
-                                    Tracing.Trace("attributeName", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", attributeName);
+                                    Tracing.Trace("attributeName", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", attributeName);
                                     if (updateRecord.Contains(attributeName))
                                     {
-                                        Tracing.Trace("attribute removed", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                        Tracing.Trace("attribute removed", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                         updateRecord.Attributes.Remove(attributeName);
                                     }
                                 }
                             }
 
-                            Tracing.Trace("updateRecord - Filtering systemuser attributes", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateRecord);
+                            Tracing.Trace("updateRecord - Filtering systemuser attributes", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateRecord);
 
                             break;
 
@@ -996,7 +996,7 @@ namespace CrmToOnline.Processes
                             if (updateRecord.Contains("messageid"))
                             {
                                 Tracing.Trace($"Email with id {sourceRecord.Id} contains messageid {sourceRecord.GetAttributeValue<string>("messageid")}, adding dupCheck",
-                                    1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                    1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                                 
                                 updateRecord["messageiddupcheck"] = Guid.NewGuid();
                             }
@@ -1033,12 +1033,12 @@ namespace CrmToOnline.Processes
                             EntityReference contractCustomerReference =
                                 updateRecord.GetAttributeValue<EntityReference>("customerid");
 
-                            Tracing.Trace("customerReference", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", contractCustomerReference);
+                            Tracing.Trace("customerReference", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", contractCustomerReference);
 
                             EntityReference contractBillingCustomerReference =
                                 updateRecord.GetAttributeValue<EntityReference>("billingcustomerid");
 
-                            Tracing.Trace("billingCustomerReference", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", contractBillingCustomerReference);
+                            Tracing.Trace("billingCustomerReference", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", contractBillingCustomerReference);
 
                             bool isContractCustomerInactive;
                             if (contractCustomerReference != null)
@@ -1052,7 +1052,7 @@ namespace CrmToOnline.Processes
 
                             if (isContractCustomerInactive)
                             {
-                                Tracing.Trace("Customer is inactive -> reactivate before update", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("Customer is inactive -> reactivate before update", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                                 //Pre: Reactivation
                                 // set customer state to active
@@ -1079,7 +1079,7 @@ namespace CrmToOnline.Processes
 
                             if (isContractBillingCustomerInactive)
                             {
-                                Tracing.Trace("BillingCustomer is inactive -> reactivate before update", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                                Tracing.Trace("BillingCustomer is inactive -> reactivate before update", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                                 //Pre: Reactivation
                                 // set customer state to active
@@ -1197,7 +1197,7 @@ namespace CrmToOnline.Processes
                 {
                     EntityProgressTracker.Alert($"Error trying to Update an Entity: {ex}");
 
-                    Tracing.Trace("Error preparing the Update", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", ex);
+                    Tracing.Trace("Error preparing the Update", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", ex);
 
                     var error = new CtoError(ex) { RequestName = "Update", ItemReference = updateRecord.ToEntityReference() };
 
@@ -1216,11 +1216,11 @@ namespace CrmToOnline.Processes
                     int postUpdateStatusCode = targetChangeInfo?.Status?.Value ??
                         await _target.GetDefaultStatusCode(_targetEntityName);
 
-                    Tracing.Trace("postUpdateStatusCode", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", postUpdateStatusCode);
+                    Tracing.Trace("postUpdateStatusCode", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", postUpdateStatusCode);
 
                     if (targetChangeInfo != null && !await _target.IsInOpenState(targetChangeInfo))
                     {
-                        Tracing.Trace("Record is not in open state -> SetState needed", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                        Tracing.Trace("Record is not in open state -> SetState needed", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
                         int reopenStatusCode = await _target.GetDefaultStatusCode(_targetEntityName);
 
                         //Pre: Business Proces Flow -> Reopen if closed
@@ -1228,7 +1228,7 @@ namespace CrmToOnline.Processes
 
                         postUpdateStatusCode = reopenStatusCode;
 
-                        Tracing.Trace("postUpdateStatusCode - Post reopen", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", postUpdateStatusCode);
+                        Tracing.Trace("postUpdateStatusCode - Post reopen", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", postUpdateStatusCode);
 
                         preMessages.AddRange(
                             await _target.SetStateRecord(
@@ -1236,13 +1236,13 @@ namespace CrmToOnline.Processes
                                     targetChangeInfo.Status.Value, postUpdateStatusCode))
                             ;
 
-                        Tracing.Trace("preMessages - Post reopen", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", preMessages);
+                        Tracing.Trace("preMessages - Post reopen", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", preMessages);
                     }
 
                     //Post: Record should be closed
                     if (await _target.IsSetStateNeededAndPossible(updateRecord, targetChangeInfo))
                     {
-                        Tracing.Trace("Record is not in its right state -> SetState needed", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                        Tracing.Trace("Record is not in its right state -> SetState needed", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                         //Post: Closing
                         // set record to the state of the source record
@@ -1250,7 +1250,7 @@ namespace CrmToOnline.Processes
                             await _target.SetStateRecord(
                                 updateRecord, postUpdateStatusCode, updateRecord.GetAttributeValue<OptionSetValue>("statuscode").Value, true));
 
-                        Tracing.Trace("postMessages - Post IsSetStateNeededAndPossible", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", postMessages);
+                        Tracing.Trace("postMessages - Post IsSetStateNeededAndPossible", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", postMessages);
 
                     }
 
@@ -1258,29 +1258,29 @@ namespace CrmToOnline.Processes
                     if (targetChangeInfo?.OwnerId != null && sourceChangeInfo?.OwnerId != null &&
                         updateRecord.Contains("ownerid"))
                     {
-                        Tracing.Trace("Comparing Update Owner to Target Owner", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                        Tracing.Trace("Comparing Update Owner to Target Owner", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                         EntityReference updateOwner = updateRecord.GetAttributeValue<EntityReference>("ownerid");
 
                         if (updateOwner.Id == targetChangeInfo.OwnerId.Id)
                         {
-                            Tracing.Trace("owner unchanged -> removing ownerid attribute", 1, TracingCategory.Controllflow, $"{logGuid}_{sourceRecord.Id}");
+                            Tracing.Trace("owner unchanged -> removing ownerid attribute", 1, TracingCategory.Controllflow, $"{correlationId}_{sourceRecord.Id}");
 
                             updateRecord.Attributes.Remove("ownerid");
                         }
                     }
 
-                    Tracing.Trace("updateRecord - Post Owner Check", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateRecord);
+                    Tracing.Trace("updateRecord - Post Owner Check", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateRecord);
 
-                    updateRecord = Helpers.FilterEntityReference(updateRecord, Tracing, $"{logGuid}_{sourceRecord.Id}");
+                    updateRecord = Helpers.FilterEntityReference(updateRecord, Tracing, $"{correlationId}_{sourceRecord.Id}");
 
-                    Tracing.Trace("updateRecord", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", updateRecord);
+                    Tracing.Trace("updateRecord", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", updateRecord);
 
                     List<string> missingRequiredAttributes =
                         requiredAttributes.Except(updateRecord.Attributes.Keys)
                             .ToList();
 
-                    Tracing.Trace("missingRequiredAttributes", 3, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", missingRequiredAttributes);
+                    Tracing.Trace("missingRequiredAttributes", 3, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", missingRequiredAttributes);
 
                     if (missingRequiredAttributes.Any())
                     {
@@ -1289,7 +1289,7 @@ namespace CrmToOnline.Processes
 
                         string errorMessage =
                             $"Update of record {sourceRecord.LogicalName} - {sourceRecord.Id} will be skipped, since it is missing required attributes";
-                        Tracing.Trace(errorMessage, 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}");
+                        Tracing.Trace(errorMessage, 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}");
                         EntityProgressTracker.Alert(errorMessage);
 
                         var error = new CtoError(errorMessage)
@@ -1308,7 +1308,7 @@ namespace CrmToOnline.Processes
                         ReturnResponses = true
                     };
 
-                    Tracing.Trace("preMessages", 3, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", preMessages);
+                    Tracing.Trace("preMessages", 3, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", preMessages);
 
                     transactionRquest.Requests.AddRange(preMessages);
 
@@ -1337,11 +1337,11 @@ namespace CrmToOnline.Processes
 
                     transactionRquest.Requests.AddRange(mainRequest);
 
-                    Tracing.Trace("postMessages", 3, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", postMessages);
+                    Tracing.Trace("postMessages", 3, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", postMessages);
 
                     transactionRquest.Requests.AddRange(postMessages);
 
-                    Tracing.Trace("transactionRquest", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", transactionRquest);
+                    Tracing.Trace("transactionRquest", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", transactionRquest);
 
                     await _batcher.AddAsync(transactionRquest, _updateTracker);
 
@@ -1358,7 +1358,7 @@ namespace CrmToOnline.Processes
                 {
                     EntityProgressTracker.Alert("Exceptions during update of Batcher: " + ex?.ToString());
 
-                    Tracing.Trace("Batcher Error", 1, TracingCategory.Values, $"{logGuid}_{sourceRecord.Id}", ex);
+                    Tracing.Trace("Batcher Error", 1, TracingCategory.Values, $"{correlationId}_{sourceRecord.Id}", ex);
 
                     var error = new CtoError(ex) { RequestName = "Update", ItemReference = updateRecord.ToEntityReference() };
 
@@ -1369,9 +1369,9 @@ namespace CrmToOnline.Processes
                     _updateTracker.IncrementCurrent();
                 }
             }
-            Tracing.Trace("Updating Records - End", 1, TracingCategory.Controllflow, logGuid);
+            Tracing.Trace("Updating Records - End", 1, TracingCategory.Controllflow, correlationId);
 
-            Tracing.Trace("End", 1, TracingCategory.Timing, logGuid);
+            Tracing.Trace("End", 1, TracingCategory.Timing, correlationId);
         }
     }
 }
