@@ -837,12 +837,12 @@ namespace CrmToOnline
                 var sourceBpfWorkflows = (await sourceCrm.RetrieveRecords(
                         await QueryGenerator.Generator.GetQuery(QueryType.FindBpfProcess,
                             entityMappings.Select(info => info.sourceEntityName).ToArray())))
-                    .Where(@record => @record.Contains("primaryentity"))
-                    .Select(@record => new BpfInfo
+                    .Where(record => record.Contains("primaryentity"))
+                    .Select(record => new BpfInfo
                     {
-                        BpfEntityName = @record.GetAttributeValue<string>("uniquename"),
-                        PrimaryEntityName = @record.GetAttributeValue<string>("primaryentity"),
-                        WorkflowReference = @record.ToEntityReference()
+                        BpfEntityName = record.GetAttributeValue<string>("uniquename"),
+                        PrimaryEntityName = record.GetAttributeValue<string>("primaryentity"),
+                        WorkflowReference = record.ToEntityReference()
                     })
                     .ToDictionary(item => item.BpfEntityName, item => item);
 
@@ -851,12 +851,12 @@ namespace CrmToOnline
                 var targetBpfWorkflows = (await targetCrm.RetrieveRecords(
                         await QueryGenerator.Generator.GetQuery(QueryType.FindBpfProcess,
                             entityMappings.Select(info => info.targetEntityName).ToArray())))
-                    .Where(@record => @record.Contains("primaryentity"))
-                    .Select(@record => new BpfInfo
+                    .Where(record => record.Contains("primaryentity"))
+                    .Select(record => new BpfInfo
                     {
-                        BpfEntityName = @record.GetAttributeValue<string>("uniquename"),
-                        PrimaryEntityName = @record.GetAttributeValue<string>("primaryentity"),
-                        WorkflowReference = @record.ToEntityReference()
+                        BpfEntityName = record.GetAttributeValue<string>("uniquename"),
+                        PrimaryEntityName = record.GetAttributeValue<string>("primaryentity"),
+                        WorkflowReference = record.ToEntityReference()
                     })
                     .ToDictionary(item => item.BpfEntityName, item => item);
                 _tracing.Trace("targetBpfWorkflows", 5, TracingCategory.Timing, nameof(ProcessScheduler), targetBpfWorkflows, nameof(BusinessProcessFlow));

@@ -85,13 +85,13 @@ namespace CrmToOnline.Processes
 			Tracing.Trace("targetEntityCollection", 2, TracingCategory.Values, key, targetEntityCollection, "CreateEntity");
 			if (lastUpdate.HasValue)
 			{
-				HashSet<Guid> sourceElements = new HashSet<Guid>(sourceEntityCollection.Select((Entity e) => e.Id));
+				HashSet<Guid> sourceElements = new HashSet<Guid>(sourceEntityCollection.Select(e => e.Id));
 				HashSet<Guid> sourceKeys = sourceElements;
 				if (nameDiffers)
 				{
-					sourceKeys = new HashSet<Guid>(sourceEntityCollection.Select((Entity e) => e.GetAttributeValue<Guid>(sourcePrimaryIdAttributeName)));
+					sourceKeys = new HashSet<Guid>(sourceEntityCollection.Select(e => e.GetAttributeValue<Guid>(sourcePrimaryIdAttributeName)));
 				}
-				HashSet<Guid> targetElements = new HashSet<Guid>(targetEntityCollection.Select((Entity e) => e.Id));
+				HashSet<Guid> targetElements = new HashSet<Guid>(targetEntityCollection.Select(e => e.Id));
 				List<Guid> getFromSourceIds = new List<Guid>();
 				foreach (Entity record in targetEntityCollection)
 				{
@@ -109,7 +109,7 @@ namespace CrmToOnline.Processes
 					_getSourceTracker.Total += mappedSourceRecords.Count;
 					if (mappedSourceRecords.Any())
 					{
-						sourceEntityCollection.AddRange(mappedSourceRecords.Where((Entity record) => !sourceElements.Contains(record.Id)));
+						sourceEntityCollection.AddRange(mappedSourceRecords.Where(record => !sourceElements.Contains(record.Id)));
 					}
 				}
 				List<Guid> getFromTargetIds = new List<Guid>();
@@ -147,7 +147,7 @@ namespace CrmToOnline.Processes
 					_getTargetTracker.Total += mappedTargetRecords.Count;
 					if (mappedTargetRecords.Any())
 					{
-						targetEntityCollection.AddRange(mappedTargetRecords.Where((Entity record) => !targetElements.Contains(record.Id)));
+						targetEntityCollection.AddRange(mappedTargetRecords.Where(record => !targetElements.Contains(record.Id)));
 					}
 				}
 				_getSourceTracker.Status = ProcessStatus.Finished;
@@ -173,7 +173,7 @@ namespace CrmToOnline.Processes
 					}
 				}
 			}
-			HashSet<Guid> targetGuids = new HashSet<Guid>(targetEntityCollection.Select((Entity c) => c.Id));
+			HashSet<Guid> targetGuids = new HashSet<Guid>(targetEntityCollection.Select(c => c.Id));
 			List<Entity> recordsToCreate = new List<Entity>();
 			foreach (Entity sourceRecord in sourceRecords)
 			{
@@ -272,12 +272,12 @@ namespace CrmToOnline.Processes
 			{
 			case "productassociation":
 			{
-				List<Guid> productIds = (from @record in sourceEntityCollection
-					where @record.Contains("productid")
-					select @record.GetAttributeValue<EntityReference>("productid").Id).Distinct().ToList();
-				List<Entity> targetProducts = await ((CrmConnection)_target).RetrieveRecords(QueryType.ProductState, null, null, null, null, productIds);
-				_productStatus = targetProducts.ToDictionary((Entity @record) => @record.Id, (Entity @record) => @record.GetAttributeValue<OptionSetValue>("statuscode").Value);
-				if (_productStatus.Values.Any((int status) => status != 0))
+				List<Guid> productIds = (from record in sourceEntityCollection
+					where record.Contains("productid")
+					select record.GetAttributeValue<EntityReference>("productid").Id).Distinct().ToList();
+				List<Entity> targetProducts = await _target.RetrieveRecords(QueryType.ProductState, null, null, null, null, productIds);
+				_productStatus = targetProducts.ToDictionary(record => record.Id, record => record.GetAttributeValue<OptionSetValue>("statuscode").Value);
+				if (_productStatus.Values.Any(status => status != 0))
 				{
 					plugInSteps.Add(_plugInSteps.CreateStep(CtoPlugInSteps.UpdatePhase10, "product", PlugInStepManager.ConfigurationString));
 					plugInSteps.Add(_plugInSteps.CreateStep(CtoPlugInSteps.UpdatePhase20, "product", null));
@@ -303,7 +303,7 @@ namespace CrmToOnline.Processes
 							continue;
 						}
 						EntityReference parentReference = (EntityReference)businessUnit[parentBusinessUnitAttributeName];
-						if (!sortedRecords.ContainsKey(parentReference.Id) && !recordsToCreate.All((Entity parent) => parent.Id != parentReference.Id))
+						if (!sortedRecords.ContainsKey(parentReference.Id) && !recordsToCreate.All(parent => parent.Id != parentReference.Id))
 						{
 							unsorted.Enqueue(businessUnit);
 							continue;
@@ -322,13 +322,13 @@ namespace CrmToOnline.Processes
 			case "product" when _targetEntityName == _sourceEntityName:
 			case "contract" when _targetEntityName == _sourceEntityName:
 			{
-				parents = new HashSet<Guid>(sourceEntityCollection.Where((Entity record) => record.Contains(parentAttributeName)).Select((Entity record) => record.GetAttributeValue<EntityReference>(parentAttributeName).Id).Distinct());
+				parents = new HashSet<Guid>(sourceEntityCollection.Where(record => record.Contains(parentAttributeName)).Select(record => record.GetAttributeValue<EntityReference>(parentAttributeName).Id).Distinct());
 				Tracing.Trace("parents", 1, TracingCategory.Values, key, parents, "CreateEntity");
-				List<Entity> sortedRecords = recordsToCreate.Where((Entity record) => !record.Contains(parentAttributeName)).Concat(recordsToCreate.Where((Entity record) => record.Contains(parentAttributeName))).ToList();
+				List<Entity> sortedRecords = recordsToCreate.Where(record => !record.Contains(parentAttributeName)).Concat(recordsToCreate.Where(record => record.Contains(parentAttributeName))).ToList();
 				Tracing.Trace("sortedRecords", 1, TracingCategory.Values, key, sortedRecords, "CreateEntity");
 				recordsToCreate = sortedRecords;
-				createRecordsById = recordsToCreate.ToDictionary((Entity item) => item.Id, (Entity item) => item);
-				createRecordsByParentId = recordsToCreate.Where((Entity item) => item.Contains(parentAttributeName)).ToLookup((Entity item) => item.GetAttributeValue<EntityReference>(parentAttributeName).Id, (Entity item) => item);
+				createRecordsById = recordsToCreate.ToDictionary(item => item.Id, item => item);
+				createRecordsByParentId = recordsToCreate.Where(item => item.Contains(parentAttributeName)).ToLookup(item => item.GetAttributeValue<EntityReference>(parentAttributeName).Id, item => item);
 				Tracing.Trace("createRecordsById", 1, TracingCategory.Values, key, createRecordsById, "CreateEntity");
 				Tracing.Trace("createRecordsByParentId", 1, TracingCategory.Values, key, createRecordsByParentId, "CreateEntity");
 				break;
@@ -340,9 +340,9 @@ namespace CrmToOnline.Processes
 				string billToCustomerAttributeName = Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "billingcustomerid");
 				Tracing.Trace("billToCustomerAttributeName", 1, TracingCategory.Values, key, billToCustomerAttributeName, "CreateEntity");
 				List<EntityReference> customerReferences = new List<EntityReference>();
-				foreach (Entity customerRecord in from @record in sourceEntityCollection
-					where @record.Contains(customerAttributeName)
-					select @record)
+				foreach (Entity customerRecord in from record in sourceEntityCollection
+					where record.Contains(customerAttributeName)
+					select record)
 				{
 					EntityReference customerReference = await Config.Configuration.MapEntityReference(customerRecord.GetAttributeValue<EntityReference>(customerAttributeName));
 					if (customerReference != null)
@@ -352,9 +352,9 @@ namespace CrmToOnline.Processes
 				}
 				Tracing.Trace("customerReferences", 1, TracingCategory.Values, key, customerReferences, "CreateEntity");
 				List<EntityReference> billToCustomerReferences = new List<EntityReference>();
-				foreach (Entity billToRecord in from @record in sourceEntityCollection
-					where @record.Contains(billToCustomerAttributeName)
-					select @record)
+				foreach (Entity billToRecord in from record in sourceEntityCollection
+					where record.Contains(billToCustomerAttributeName)
+					select record)
 				{
 					EntityReference billToCustomerReference = await Config.Configuration.MapEntityReference(billToRecord.GetAttributeValue<EntityReference>(billToCustomerAttributeName));
 					if (billToCustomerReference != null)
@@ -362,16 +362,16 @@ namespace CrmToOnline.Processes
 						billToCustomerReferences.Add(billToCustomerReference);
 					}
 				}
-				ILookup<string, Guid> customerLookup = customerReferences.Concat(billToCustomerReferences).Distinct().ToLookup((EntityReference reference) => reference.LogicalName, (EntityReference reference) => reference.Id);
+				ILookup<string, Guid> customerLookup = customerReferences.Concat(billToCustomerReferences).Distinct().ToLookup(reference => reference.LogicalName, reference => reference.Id);
 				Tracing.Trace("customerLookup", 1, TracingCategory.Values, key, customerLookup, "CreateEntity");
 				foreach (IGrouping<string, Guid> customerGroup in customerLookup)
 				{
 					Tracing.Trace("customerGroup", 1, TracingCategory.Values, key, customerGroup, "CreateEntity");
 					List<Entity> customers = await _target.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes, customerGroup.Key, "statecode"), null, null, null, customerGroup);
 					Tracing.Trace("customers", 1, TracingCategory.Values, key, customers, "CreateEntity");
-					_inactiveCustomers.AddRange(from @record in customers
-						where @record.Contains("statecode") && @record.GetAttributeValue<OptionSetValue>("statecode").Value != 0
-						select @record.ToEntityReference());
+					_inactiveCustomers.AddRange(from record in customers
+						where record.Contains("statecode") && record.GetAttributeValue<OptionSetValue>("statecode").Value != 0
+						select record.ToEntityReference());
 				}
 				Tracing.Trace("_inactiveCustomers", 1, TracingCategory.Values, key, _inactiveCustomers, "CreateEntity");
 				break;
@@ -381,9 +381,9 @@ namespace CrmToOnline.Processes
 				string contractAttribute = Config.Configuration.ReverseMapAttribute(_sourceEntityName, _targetEntityName, "contractid");
 				Tracing.Trace("contractAttribute", 1, TracingCategory.Values, key, contractAttribute, "CreateEntity");
 				List<EntityReference> contractReferences = new List<EntityReference>();
-				foreach (Entity contractDetail in from @record in sourceEntityCollection
-					where @record.Contains(contractAttribute)
-					select @record)
+				foreach (Entity contractDetail in from record in sourceEntityCollection
+					where record.Contains(contractAttribute)
+					select record)
 				{
 					EntityReference contractReference = await Config.Configuration.MapEntityReference(contractDetail.GetAttributeValue<EntityReference>(contractAttribute));
 					if (contractReference != null && !contractReferences.Contains(contractReference))
@@ -392,7 +392,7 @@ namespace CrmToOnline.Processes
 					}
 				}
 				Tracing.Trace("contractReferences", 1, TracingCategory.Values, key, contractReferences, "CreateEntity");
-				foreach (Entity contract in await _target.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes, "contract", "activeon", "expireson"), null, null, null, contractReferences.Select((EntityReference item) => item.Id)))
+				foreach (Entity contract in await _target.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes, "contract", "activeon", "expireson"), null, null, null, contractReferences.Select(item => item.Id)))
 				{
 					Tracing.Trace("contract", 5, TracingCategory.Values, key, contract, "CreateEntity");
 					if (!contract.Contains("activeon") || !contract.Contains("expireson"))
@@ -454,7 +454,7 @@ namespace CrmToOnline.Processes
 				Tracing.Trace("parentReferences", 1, TracingCategory.Values, key, parentReferences, "CreateEntity");
 				if (parentReferences.Any())
 				{
-					ILookup<string, Guid> parentLookup = parentReferences.ToLookup((EntityReference item) => item.LogicalName, (EntityReference item) => item.Id);
+					ILookup<string, Guid> parentLookup = parentReferences.ToLookup(item => item.LogicalName, item => item.Id);
 					foreach (IGrouping<string, Guid> parentGroup in parentLookup)
 					{
 						List<Entity> parentRecords = await _target.RetrieveRecords(await QueryGenerator.Generator.GetQuery(QueryType.AllWithAttributes, parentGroup.Key, "statuscode"), null, null, null, parentGroup);
@@ -474,7 +474,7 @@ namespace CrmToOnline.Processes
 			}
 			case "activitymimeattachment":
 			{
-				List<Guid> emailIds = recordsToCreate.Where((Entity @record) => @record.Contains("objectid") && @record.GetAttributeValue<string>("objecttypecode") == "email").Select((Entity @record) => @record.GetAttributeValue<EntityReference>("objectid").Id).Distinct()
+				List<Guid> emailIds = recordsToCreate.Where(record => record.Contains("objectid") && record.GetAttributeValue<string>("objecttypecode") == "email").Select(record => record.GetAttributeValue<EntityReference>("objectid").Id).Distinct()
 					.ToList();
 				List<Guid> targetUnknown = new List<Guid>();
 				ChangeInformationCollection targetEmails = _target.ChangeInformation["email"];

@@ -88,7 +88,7 @@ namespace CrmToOnline.Processes
 
                     var contactReferences = new List<Guid>();
 
-                    foreach (Entity record in sourceRecords.Where(@record => @record.Contains(primarycontactidAttributeName) && @record.GetAttributeValue<EntityReference>(primarycontactidAttributeName) != null))
+                    foreach (Entity record in sourceRecords.Where(record => record.Contains(primarycontactidAttributeName) && record.GetAttributeValue<EntityReference>(primarycontactidAttributeName) != null))
                     {
                         var targetReference = await Config.Configuration.MapEntityReference(record.GetAttributeValue<EntityReference>(primarycontactidAttributeName), true);
 
@@ -123,7 +123,7 @@ namespace CrmToOnline.Processes
                     if (_sourceEntityName == "bulkoperation")
                     {
                         List<Guid> hydrationGoalIds = sourceRecords.Select(
-                            @record => @record.GetAttributeValue<EntityReference>("regardingobjectid")).Where(
+                            record => record.GetAttributeValue<EntityReference>("regardingobjectid")).Where(
                             reference => reference?.LogicalName == "list").Select(reference => reference.Id).ToList();
 
                         activeContracts = await _source.RetrieveRecords(QueryType.Goal, null, null, null, null,
@@ -148,9 +148,9 @@ namespace CrmToOnline.Processes
 
                     var customerReferences = new List<EntityReference>();
 
-                    foreach (Entity record in sourceRecords.Where(@record =>
-                        @record.Contains(customerAttributeName) &&
-                        @record.GetAttributeValue<EntityReference>(customerAttributeName) != null))
+                    foreach (Entity record in sourceRecords.Where(record =>
+                        record.Contains(customerAttributeName) &&
+                        record.GetAttributeValue<EntityReference>(customerAttributeName) != null))
                     {
                         var customerReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(customerAttributeName), true);
@@ -167,9 +167,9 @@ namespace CrmToOnline.Processes
 
                     var billToCustomerReferences = new List<EntityReference>();
 
-                    foreach (Entity record in sourceRecords.Where(@record =>
-                        @record.Contains(billToCustomerAttributeName) &&
-                        @record.GetAttributeValue<EntityReference>(billToCustomerAttributeName) != null))
+                    foreach (Entity record in sourceRecords.Where(record =>
+                        record.Contains(billToCustomerAttributeName) &&
+                        record.GetAttributeValue<EntityReference>(billToCustomerAttributeName) != null))
                     {
                         var billToCustomerReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(billToCustomerAttributeName), true);
@@ -201,8 +201,8 @@ namespace CrmToOnline.Processes
                             customerGroup);
 
                         inactiveCustomers.AddRange(customerTargetRecords.Where(
-                                @record => @record.Contains("statecode") && @record.GetAttributeValue<OptionSetValue>("statecode").Value != 0)
-                            .Select(@record => @record.ToEntityReference()));
+                                record => record.Contains("statecode") && record.GetAttributeValue<OptionSetValue>("statecode").Value != 0)
+                            .Select(record => record.ToEntityReference()));
                     }
 
                     Tracing.Trace("inactiveCustomers", 1, TracingCategory.Values, correlationId, inactiveCustomers);
@@ -218,9 +218,9 @@ namespace CrmToOnline.Processes
 
                     var contractReferences = new List<EntityReference>();
 
-                    foreach (Entity record in sourceRecords.Where(@record =>
-                        @record.Contains(contractAttribute) &&
-                        @record.GetAttributeValue<EntityReference>(contractAttribute) != null))
+                    foreach (Entity record in sourceRecords.Where(record =>
+                        record.Contains(contractAttribute) &&
+                        record.GetAttributeValue<EntityReference>(contractAttribute) != null))
                     {
                         var contractReference = await Config.Configuration.MapEntityReference(
                             record.GetAttributeValue<EntityReference>(contractAttribute), true);
@@ -922,7 +922,7 @@ namespace CrmToOnline.Processes
                                     if (regarding.LogicalName == "list")
                                     {
                                         //check if reference hydration goal is in list of bulk deleted goals
-                                        if (activeContracts.Any(@record => @record.Id == regarding.Id))
+                                        if (activeContracts.Any(record => record.Id == regarding.Id))
                                         {
                                             preMessages.Add(new UpdateRequest
                                             {

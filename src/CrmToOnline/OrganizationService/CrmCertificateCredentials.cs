@@ -82,8 +82,7 @@ namespace CrmToOnline.OrganizationService
                 certificateAuthConnectionString += $"StoreName={StoreName};";
             }
 
-            var client = new CrmServiceClient(certificateAuthConnectionString);
-            return client;
+            return new CrmServiceClient(certificateAuthConnectionString);
         }
 
         public override bool IsEmpty() => string.IsNullOrWhiteSpace(ClientId) || string.IsNullOrWhiteSpace(Thumbprint);

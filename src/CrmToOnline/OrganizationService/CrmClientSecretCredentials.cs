@@ -67,8 +67,7 @@ namespace CrmToOnline.OrganizationService
         {
             var clientSecretAuthConnectionString =
                 $"AuthType=ClientSecret;Url={serverUri};ClientId={ClientId};ClientSecret={ClientSecret};RequireNewInstance=true;";
-            var client = new CrmServiceClient(clientSecretAuthConnectionString);
-            return client;
+            return new CrmServiceClient(clientSecretAuthConnectionString);
         }
 
         public override bool IsEmpty() => string.IsNullOrWhiteSpace(ClientId) || string.IsNullOrWhiteSpace(ClientSecret);
@@ -83,7 +82,7 @@ namespace CrmToOnline.OrganizationService
         public CrmClientSecretCredentials(XElement configElement)
         {
             ClientId = configElement.Element("ClientId")?.Value;
-            var password = (string) null;
+            string password = null;
             var xElement = configElement.Element("ClientSecret");
             if (xElement != null)
             {

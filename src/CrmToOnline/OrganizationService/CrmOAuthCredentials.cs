@@ -123,7 +123,7 @@ namespace CrmToOnline.OrganizationService
             {
                 _id = _id.Replace(invalidChar, '_');
             }
-            var password = (string) null;
+            string password = null;
             var xElement = configElement.Element("Password");
             if (xElement != null)
             {

@@ -102,7 +102,7 @@ namespace CrmToOnline.OrganizationService
         public CrmOnPremiseCredentials(XElement configElement)
         {
             Login = configElement.Element("Username")?.Value;
-            var password = (string) null;
+            string password = null;
             var xElement = configElement.Element("Password");
             if (xElement != null)
             {
