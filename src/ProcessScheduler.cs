@@ -459,7 +459,7 @@ namespace CrmToOnline
 
             #endregion
 
-            #region Administration2 (with PlugIn Steps)
+            #region Administration (with PlugIn Steps)
 
             #region Create Steps
 

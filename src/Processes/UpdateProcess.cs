@@ -26,7 +26,6 @@ namespace CrmToOnline.Processes
 		private readonly string _targetEntityName;
 		private readonly Random _random = new Random();
 
-		// 9.3.3.31
 		private readonly SourceCrmConnection _source;
 		private readonly TargetCrmConnection _target;
 		private readonly Counter _counter;
@@ -47,7 +46,7 @@ namespace CrmToOnline.Processes
 			_targetEntityName = targetEntityName;
 			string bufferEntityName = _sourceEntityName + "-" + _targetEntityName;
 			Tracing.EntityName = _sourceEntityName;
-			// 9.4.0.17 2019-06-04 (Log parameters)
+			// Log parameters
 			Tracing.Trace("Start", 1, TracingCategory.Timing, bufferEntityName);
 			Tracing.Trace("sourceEntityName", 1, TracingCategory.Parameters, bufferEntityName, sourceEntityName);
 			Tracing.Trace("targetEntityName", 1, TracingCategory.Parameters, bufferEntityName, targetEntityName);
@@ -59,7 +58,7 @@ namespace CrmToOnline.Processes
 			_partitionSize = Configuration.BatchSize;
 			_taskCount = Configuration.ParallelExecuteMultiples;
 
-			// 9.3.1.12 Individuelle Batchgröße pro Zielentität (kann durch Parameter verändert werden [BatchSize und ParallelExecuteMultiples])
+			// Individuelle Batchgröße pro Zielentität (kann durch Parameter verändert werden [BatchSize und ParallelExecuteMultiples])
 			if (Configuration.OverrideBatchSize.ContainsKey(targetEntityName))
 			{
 				_partitionSize = Configuration.OverrideBatchSize[targetEntityName].Item1;
@@ -70,7 +69,7 @@ namespace CrmToOnline.Processes
 			string sourceEntityNameLocalized = _sourceEntityName;
 			if (EntityInformationCollection.Source.Contains(_sourceEntityName))
 			{
-				// 9.3.5.38 GetUserLocalizedLabel
+				// GetUserLocalizedLabel
 				sourceEntityNameLocalized = EntityInformationCollection.Source[_sourceEntityName]?.DisplayName?.UserLocalizedLabel?.Label ?? _sourceEntityName;
 
 			}
@@ -90,7 +89,7 @@ namespace CrmToOnline.Processes
 				}
 				trackerName = sourceEntityNameLocalized + " [" + _sourceEntityName + "] to " + targetEntityNameLocalized + " [" + _targetEntityName + "]";
 			}
-			// 9.4.0.19 (Mark UserEntity)
+			// Mark UserEntity
 			if (EntityInformationCollection.Source[_sourceEntityName]?.IsUserEntity ?? false)
 			{
 				trackerName += " (global)";
@@ -99,7 +98,7 @@ namespace CrmToOnline.Processes
 			Tracing.Trace("trackerName", 1, TracingCategory.Parameters, bufferEntityName, trackerName);
 
 			var lastUpdate = _counter.GetLastUpdate(_sourceEntityName + "-" + _targetEntityName);
-			// 9.3.3.23 (Force Update ein Entität)
+			// Force Update ein Entität
 			if (Configuration.ForceUpdateEntities.Contains(_targetEntityName) || Configuration.ForceUpdateEntities.Contains("*"))
 			{
 				Tracing.Trace($"Force Update of {_sourceEntityName} -> resetting lastUpdate from {lastUpdate}.", 1, TracingCategory.Controllflow, bufferEntityName, lastUpdate);
@@ -114,7 +113,7 @@ namespace CrmToOnline.Processes
 			}
 			else
 			{ labelUpdateTracker = "Target - Updating Records"; }
-			// 9.3.3.28 Update systemuser - tatsächlich hochgeladene BU-Zuordnung loggen
+			// Update systemuser - tatsächlich hochgeladene BU-Zuordnung loggen
 			Tracing.Trace("labelUpdateTracker", 1, TracingCategory.Parameters, bufferEntityName, labelUpdateTracker);
 			_updateTracker = new ProgressTracker(labelUpdateTracker, 0, null, null);
 
@@ -129,7 +128,7 @@ namespace CrmToOnline.Processes
 
 			EntityProgressTracker = new EntityProgressTracker(trackerName, null, null, _compareTracker, _getSourceTracker, _updateTracker);
 
-			// 9.4.0.7 BatchHandler mit Retry 
+			// BatchHandler mit Retry
 			_batcher = new BatchHandler(Stage, processName, target, HandleRetryExecution, _partitionSize, _taskCount);
 
 			var batchCompletedFactory = new BatchCompletedHandlerFactory(Tracing, _sourceEntityName);
