@@ -24,7 +24,7 @@ namespace CrmToOnline.UserControls
             IgnoreCreateErrorsCheckBox.Checked = Configuration.IgnoreCreateErrors;
             SetTracingCategorie(GetSelectedIndexList(Configuration.TracingCategories));
             DeleteRecordsCheckBox.Checked = Configuration.DeleteRecords;
-            TracingLevelNumericUpDown.Value = Configuration.TracingLevel.RoundToNearestBorder(1,5);
+            TracingLevelNumericUpDown.Value = Configuration.TracingLevel.RoundToNearestBorder((int)TracingLevelNumericUpDown.Minimum, (int)TracingLevelNumericUpDown.Maximum);
         }
 
         private object GetBoxEntryFromEnum(StoppingPoint entry)

@@ -94,17 +94,17 @@ namespace CrmToOnline.OrganizationService
 
         public override CrmServiceClient GetClient(Uri serverUri)
         {
-            if (!Directory.Exists(@".\Configuration\TokenCache"))
+            if (!Directory.Exists(Config.TokenCachePath))
             {
-                Directory.CreateDirectory(@".\Configuration\TokenCache");
+                Directory.CreateDirectory(Config.TokenCachePath);
             }
             var loginString = Login.Replace("'", "''");
             var newConnection = new CrmServiceClient(
-                $"AuthType=OAuth;Username='{loginString}';Password='{Password.Replace("'", "''")}';Url={serverUri};AppId={AppId};RedirectUri={RedirectUrl};RequireNewInstance=true;TokenCacheStorePath={@".\Configuration\TokenCache"}\\{_id}.data");
+                $"AuthType=OAuth;Username='{loginString}';Password='{Password.Replace("'", "''")}';Url={serverUri};AppId={AppId};RedirectUri={RedirectUrl};RequireNewInstance=true;TokenCacheStorePath={Config.TokenCachePath}\\{_id}.data");
             if (newConnection.IsReady)
                 return newConnection;
             return new CrmServiceClient(
-                $"AuthType=OAuth;Username='{loginString}';Url={serverUri};AppId={AppId};RedirectUri={RedirectUrl};RequireNewInstance=true;TokenCacheStorePath={@".\Configuration\TokenCache"}\\{_id}.data");
+                $"AuthType=OAuth;Username='{loginString}';Url={serverUri};AppId={AppId};RedirectUri={RedirectUrl};RequireNewInstance=true;TokenCacheStorePath={Config.TokenCachePath}\\{_id}.data");
         }
 
         public override bool IsEmpty() => string.IsNullOrWhiteSpace(Login) || string.IsNullOrWhiteSpace(Password);

@@ -427,7 +427,7 @@ namespace CrmToOnline.Processes
 
 			foreach (var fileName in configFileNames)
 			{
-				var path = Path.Combine(@".\Configuration", fileName);
+				var path = Path.Combine(Config.ConfigFolderPath, fileName);
 				if (!File.Exists(path))
 				{
 					continue;
