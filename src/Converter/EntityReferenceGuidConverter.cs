@@ -1,7 +1,7 @@
 namespace CrmToOnline.Converter
 {
     using CsvLib;
-    using CompareSchema = CrmToOnline.Processes.CompareMetadata;
+    using CompareMetadata = CrmToOnline.Processes.CompareMetadata;
     using CrmToOnline.Processes;
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Metadata;
@@ -26,7 +26,7 @@ namespace CrmToOnline.Converter
 
             var message = $"Source AttributeMetadata is not LookupAttributeMetadata. {source.LogicalName}. Source-Type: {source.GetType().Name}";
             diff.AddWarning(message);
-            tracing?.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(EntityReferenceMetadataComparor));
+            tracing?.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(EntityReferenceMetadataComparor));
             return diff;
         }
 

@@ -1,7 +1,7 @@
 namespace CrmToOnline.Converter
 {
     using CsvLib;
-    using CompareSchema = CrmToOnline.Processes.CompareMetadata;
+    using CompareMetadata = CrmToOnline.Processes.CompareMetadata;
     using CrmToOnline.Processes;
     using Microsoft.Xrm.Sdk.Metadata;
     using System;
@@ -33,7 +33,7 @@ namespace CrmToOnline.Converter
                 default:
                     var messageSource = $"Source AttributeMetadata is not IntegerAttributeMetadata. {source.LogicalName}. Source-Type: {source.GetType().Name}";
                     diff.AddWarning(messageSource);
-                    tracing.Trace(messageSource, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
+                    tracing.Trace(messageSource, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
                     return diff;
             }
 
@@ -54,7 +54,7 @@ namespace CrmToOnline.Converter
                 default:
                     var targetMessage = $"Target AttributeMetadata is not DecimalAttributeMetadata. {target.LogicalName}. Target-Type: {target.GetType().Name}";
                     diff.AddWarning(targetMessage);
-                    tracing.Trace(targetMessage, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
+                    tracing.Trace(targetMessage, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
                     return diff;
             }
 
@@ -62,13 +62,13 @@ namespace CrmToOnline.Converter
             {
                 var message = $"Minimum is smaller in source system for attribute {source.LogicalName}. Source: {sourceMin} Target: {targetMin}";
                 diff.AddWarning(message);
-                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
+                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
             }
             if (sourceMax > targetMax)
             {
                 var message = $"Maximum is larger in source system for attribute {source.LogicalName}. Source: {sourceMax} Target: {targetMax}";
                 diff.AddWarning(message);
-                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
+                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(IntToDecimalMetadataComparor));
             }
 
             return diff;

@@ -1,5 +1,5 @@
 using CsvLib;
-using CompareSchema = CrmToOnline.Processes.CompareMetadata;
+using CompareMetadata = CrmToOnline.Processes.CompareMetadata;
 using CrmToOnline.Processes;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -46,7 +46,7 @@ namespace CrmToOnline.Converter
             {
                     var message = $"Source AttributeMetadata is not EnumAttributeMetadata. {source.LogicalName} Source-Type: {source.GetType().Name}";
                     diff.AddWarning(message);
-                    tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(OptionSetMetadataComparor));
+                    tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(OptionSetMetadataComparor));
                     return diff;
             }
 
@@ -54,7 +54,7 @@ namespace CrmToOnline.Converter
             {
                 var message = $"Target AttributeMetadata is not EnumAttributeMetadata. {target.LogicalName} Target-Type: {target.GetType().Name}";
                 diff.AddWarning(message);
-                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(OptionSetMetadataComparor));
+                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(OptionSetMetadataComparor));
                 return diff;
             }
             
@@ -62,7 +62,7 @@ namespace CrmToOnline.Converter
             {
                 var message = $"Default Form Value for {sourceMetadata.LogicalName} is different. Source: {sourceMetadata.DefaultFormValue} Target: {targetMetadata.DefaultFormValue}";
                 diff.AddWarning(message);
-                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(OptionSetMetadataComparor));
+                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(OptionSetMetadataComparor));
             }
             diff.AddChild(CompareOptionSet(sourceMetadata.OptionSet, targetMetadata.OptionSet, tracing));
             return diff;
@@ -70,9 +70,9 @@ namespace CrmToOnline.Converter
 
         private DifferenceInformation CompareOptionSet(OptionSetMetadata source, OptionSetMetadata target, CsvTracing tracing)
         {
-            tracing.Trace("Start", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareSchema.CompareSchema), null, nameof(CompareOptionSet));
-            tracing.Trace(nameof(source), TracingLevel.Values, TracingCategory.Parameters, nameof(CompareSchema.CompareSchema), source, nameof(CompareOptionSet));
-            tracing.Trace(nameof(target), TracingLevel.Values, TracingCategory.Parameters, nameof(CompareSchema.CompareSchema), target, nameof(CompareOptionSet));
+            tracing.Trace("Start", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareMetadata.CompareSchema), null, nameof(CompareOptionSet));
+            tracing.Trace(nameof(source), TracingLevel.Values, TracingCategory.Parameters, nameof(CompareMetadata.CompareSchema), source, nameof(CompareOptionSet));
+            tracing.Trace(nameof(target), TracingLevel.Values, TracingCategory.Parameters, nameof(CompareMetadata.CompareSchema), target, nameof(CompareOptionSet));
 
             var diff = new DifferenceInformation("Options", null);
 
@@ -83,8 +83,8 @@ namespace CrmToOnline.Converter
                     diff.AddError("Source Optionset has no Values");
                 }
 
-                tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareSchema.CompareSchema), diff, nameof(CompareOptionSet));
-                tracing.Trace($"End - One or both OptionSets have no Values", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareSchema.CompareSchema), null, nameof(CompareOptionSet));
+                tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareMetadata.CompareSchema), diff, nameof(CompareOptionSet));
+                tracing.Trace($"End - One or both OptionSets have no Values", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareMetadata.CompareSchema), null, nameof(CompareOptionSet));
 
                 return diff;
             }
@@ -93,8 +93,8 @@ namespace CrmToOnline.Converter
             {
                 diff.AddError("Target Optionset has no Values");
 
-                tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareSchema.CompareSchema), diff, nameof(CompareOptionSet));
-                tracing.Trace($"End - One or both OptionSets have no Values", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareSchema.CompareSchema), null, nameof(CompareOptionSet));
+                tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareMetadata.CompareSchema), diff, nameof(CompareOptionSet));
+                tracing.Trace($"End - One or both OptionSets have no Values", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareMetadata.CompareSchema), null, nameof(CompareOptionSet));
 
                 return diff;
             }
@@ -120,12 +120,12 @@ namespace CrmToOnline.Converter
 
                 var message = $"Missing Option in Optionset {source.Name}. Does not contain valid Option for Value: {sourceValue}{suffix}";
                 diff.AddError(message);
-                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareSchema.CompareSchema), null, nameof(CompareOptionSet));
+                tracing.Trace(message, TracingLevel.Error, TracingCategory.Error, nameof(CompareMetadata.CompareSchema), null, nameof(CompareOptionSet));
             }
 
-            tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareSchema.CompareSchema), diff, nameof(CompareOptionSet));
+            tracing.Trace(nameof(diff), TracingLevel.Values, TracingCategory.Results, nameof(CompareMetadata.CompareSchema), diff, nameof(CompareOptionSet));
             
-            tracing.Trace("End", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareSchema.CompareSchema), null, nameof(CompareOptionSet));
+            tracing.Trace("End", TracingLevel.Verbose, TracingCategory.Timing, nameof(CompareMetadata.CompareSchema), null, nameof(CompareOptionSet));
 
             return diff;
         }

@@ -441,18 +441,18 @@ namespace CrmToOnline
 			{
 				throw new InvalidOperationException("Close Info not found.");
 			}
-			var OTMRelation = targetMetadata.ManyToOneRelationships.FirstOrDefault(relation => relation.ReferencedEntity == closeInfo.KeyEntity);
-			if (OTMRelation == null)
+			var keyEntityRelation = targetMetadata.ManyToOneRelationships.FirstOrDefault(relation => relation.ReferencedEntity == closeInfo.KeyEntity);
+			if (keyEntityRelation == null)
 			{
 				throw new InvalidOperationException("Relationship not found.");
 			}
 
 			newQuery.LinkEntities.Add(new LinkEntity
 			{
-				LinkFromEntityName = OTMRelation.ReferencingEntity,
-				LinkToEntityName = OTMRelation.ReferencedEntity,
-				LinkFromAttributeName = OTMRelation.ReferencingAttribute,
-				LinkToAttributeName = OTMRelation.ReferencedAttribute,
+				LinkFromEntityName = keyEntityRelation.ReferencingEntity,
+				LinkToEntityName = keyEntityRelation.ReferencedEntity,
+				LinkFromAttributeName = keyEntityRelation.ReferencingAttribute,
+				LinkToAttributeName = keyEntityRelation.ReferencedAttribute,
 				LinkCriteria = new FilterExpression
 				{
 					Conditions =

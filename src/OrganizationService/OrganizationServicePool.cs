@@ -13,7 +13,7 @@ namespace CrmToOnline.OrganizationService
 {
     public class OrganizationServicePool
     {
-        readonly TaskConnection[] _taskThreads;
+        readonly TaskConnection[] _connections;
         readonly CsvTracing _tracing;
         readonly SemaphoreSlim _semaphore;
         readonly object _connectionLock = new object();
@@ -39,7 +39,7 @@ namespace CrmToOnline.OrganizationService
                 openConnections = 1;
             }
 
-            this._taskThreads = Enumerable.Range(0, openConnections).Select(_ => new TaskConnection(login)).ToArray();
+            this._connections = Enumerable.Range(0, openConnections).Select(_ => new TaskConnection(login)).ToArray();
             this._semaphore = new SemaphoreSlim(openConnections);
 
             _tracing.Trace("End", 1, TracingCategory.Timing, _poolName);
@@ -58,8 +58,8 @@ namespace CrmToOnline.OrganizationService
             TaskConnection connection;
             lock (this._connectionLock)
             {
-                _tracing.Trace("_taskThreads", 5, TracingCategory.Parameters, _poolName, _taskThreads);
-                connection = this._taskThreads.First(t => t.IsAvailable);
+                _tracing.Trace("_connections", 5, TracingCategory.Parameters, _poolName, _connections);
+                connection = this._connections.First(t => t.IsAvailable);
                 connection.IsAvailable = false;
             }
             _tracing.Trace("End", 5, TracingCategory.Timing, _poolName);

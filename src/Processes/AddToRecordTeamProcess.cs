@@ -35,11 +35,11 @@ namespace CrmToOnline.Processes
             Tracing.Trace("Start", 1, TracingCategory.Timing, Name);
 
             EntityProgressTracker = new EntityProgressTracker("Accessteams", _getSourceTracker, _getTargetTracker, _addToRecordTeamTracker);
-            var progressTrackerFac = new BatchCompletedHandlerFactory(Tracing, Name);
+            var batchCompletedHandlerFactory = new BatchCompletedHandlerFactory(Tracing, Name);
 
             _batcher = new BatchHandler(Stage, Name, target, HandleRetryExecution);
-            _batcher.BatchCompleted += progressTrackerFac.GetTrackerHandler(_addToRecordTeamTracker);
-            _batcher.BatchCompleted += progressTrackerFac.GetErrorHandler(EntityProgressTracker);
+            _batcher.BatchCompleted += batchCompletedHandlerFactory.GetTrackerHandler(_addToRecordTeamTracker);
+            _batcher.BatchCompleted += batchCompletedHandlerFactory.GetErrorHandler(EntityProgressTracker);
 
             Tracing.Trace("End", 1, TracingCategory.Timing, Name);
         }

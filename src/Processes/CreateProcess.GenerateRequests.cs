@@ -73,9 +73,9 @@ namespace CrmToOnline.Processes
 					string campaignLogicalName = campaign == null ? null : campaign.LogicalName;
 					if (campaignLogicalName == "bulkoperation")
 					{
-						var er = createRecord.GetAttributeValue<EntityReference>("regardingobjectid");
-						er.LogicalName = "campaign";
-						createRecord["regardingobjectid"] = er;
+						var regardingReference = createRecord.GetAttributeValue<EntityReference>("regardingobjectid");
+						regardingReference.LogicalName = "campaign";
+						createRecord["regardingobjectid"] = regardingReference;
 					}
 					break;
 
