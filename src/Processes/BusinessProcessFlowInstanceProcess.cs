@@ -448,10 +448,9 @@ namespace CrmToOnline.Processes
             Tracing.Trace(nameof(targetValidStages), 2, TracingCategory.Values, correlationId, targetValidStages);
 
             Tracing.Trace("Update started", 1, TracingCategory.Timing, correlationId);
-            foreach (var (item1, item2) in recordToUpdate)
+            foreach (var (sourceRecord, _) in recordToUpdate)
             {
                 //Build updateElement
-                var sourceRecord = item1;
                 Tracing.Trace(nameof(sourceRecord), 3, TracingCategory.Values, correlationId + "_" + sourceRecord.Id, sourceRecord);
 
                 var updateRecord = await RecordMappingCollection.Mapping.MapAttributesAndReferences(sourceRecord, _targetBpfInfo.BpfEntityName, "businessprocessflowinstanceid");
