@@ -179,7 +179,7 @@ namespace CrmToOnline.UserControls
 
         private void UrlSourceTextBox_Leave(object sender, EventArgs e)
         {
-            if (SourceLogin == null) { SourceLogin = new ServiceLogin(null); SourceLogin.StatusChanged += SourceLogin_StatusChanged; }
+            SourceLogin = SourceLogin ?? NewLogin(SourceLogin_StatusChanged);
 
             if (!SourceLogin.SetAddress(UrlSourceTextBox.Text)) return;
 
@@ -187,7 +187,7 @@ namespace CrmToOnline.UserControls
         }
         private void UserNameSourceTextBox_Leave(object sender, EventArgs e)
         {
-            if (SourceLogin == null) { SourceLogin = new ServiceLogin(null); SourceLogin.StatusChanged += SourceLogin_StatusChanged; }
+            SourceLogin = SourceLogin ?? NewLogin(SourceLogin_StatusChanged);
 
             if (!SourceLogin.SetUserName(UserNameSourceTextBox.Text)) return;
 
@@ -195,7 +195,7 @@ namespace CrmToOnline.UserControls
         }
         private void PasswordSourceTextBox_Leave(object sender, EventArgs e)
         {
-            if (SourceLogin == null) { SourceLogin = new ServiceLogin(null); SourceLogin.StatusChanged += SourceLogin_StatusChanged; }
+            SourceLogin = SourceLogin ?? NewLogin(SourceLogin_StatusChanged);
 
             if (!SourceLogin.SetPassword(PasswordSourceTextBox.Text)) return;
 
@@ -204,7 +204,7 @@ namespace CrmToOnline.UserControls
 
         private void AuthTypeSourceComboBox_SelectedValueChanged(object sender, EventArgs e)
         {
-            if (SourceLogin == null) { SourceLogin = new ServiceLogin(null); SourceLogin.StatusChanged += SourceLogin_StatusChanged; }
+            SourceLogin = SourceLogin ?? NewLogin(SourceLogin_StatusChanged);
             if (SourceLogin.IsMultiAccount) return;
 
             AuthType? credentialsChanged = GetAuthType(AuthTypeSourceComboBox);
@@ -230,14 +230,14 @@ namespace CrmToOnline.UserControls
 
         private void UrlTargetTextBox_Leave(object sender, EventArgs e)
         {
-            if (TargetLogin == null) { TargetLogin = new ServiceLogin(null); TargetLogin.StatusChanged += TargetLogin_StatusChanged; }
+            TargetLogin = TargetLogin ?? NewLogin(TargetLogin_StatusChanged);
             if (!TargetLogin.SetAddress(UrlTargetTextBox.Text)) return;
 
             TargetLogin.TryLogin();
         }
         private void UserNameTargetTextBox_Leave(object sender, EventArgs e)
         {
-            if (TargetLogin == null) { TargetLogin = new ServiceLogin(null); TargetLogin.StatusChanged += TargetLogin_StatusChanged; }
+            TargetLogin = TargetLogin ?? NewLogin(TargetLogin_StatusChanged);
 
             if (!TargetLogin.SetUserName(UserNameTargetTextBox.Text)) return;
 
@@ -245,7 +245,7 @@ namespace CrmToOnline.UserControls
         }
         private void PasswordTargetTextBox_Leave(object sender, EventArgs e)
         {
-            if (TargetLogin == null) { TargetLogin = new ServiceLogin(null); TargetLogin.StatusChanged += TargetLogin_StatusChanged; }
+            TargetLogin = TargetLogin ?? NewLogin(TargetLogin_StatusChanged);
 
             if (!TargetLogin.SetPassword(PasswordTargetTextBox.Text)) return;
 
@@ -254,7 +254,7 @@ namespace CrmToOnline.UserControls
 
         private void AuthTypeTargetComboBox_SelectedValueChanged(object sender, EventArgs e)
         {
-            if (TargetLogin == null) { TargetLogin = new ServiceLogin(null); TargetLogin.StatusChanged += TargetLogin_StatusChanged; }
+            TargetLogin = TargetLogin ?? NewLogin(TargetLogin_StatusChanged);
             if (TargetLogin.IsMultiAccount) return;
             AuthType? credentialsChanged = GetAuthType(AuthTypeTargetComboBox);
             if (!credentialsChanged.HasValue)
@@ -275,6 +275,14 @@ namespace CrmToOnline.UserControls
             TargetLogin.SingleAccount.SetLogin(UserNameTargetTextBox.Text);
             TargetLogin.SingleAccount.SetPassword(PasswordTargetTextBox.Text);
             TargetLogin.TryLogin();
+        }
+
+        /// <summary>A new, empty login that reports its status changes to <paramref name="statusChanged" />.</summary>
+        private static ServiceLogin NewLogin(EventHandler<string> statusChanged)
+        {
+            var login = new ServiceLogin(null);
+            login.StatusChanged += statusChanged;
+            return login;
         }
 
         private AuthType? GetAuthType(ComboBox selector)
