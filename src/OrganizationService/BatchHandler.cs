@@ -181,10 +181,7 @@ namespace CrmToOnline.OrganizationService
             tracker?.IncrementRequested(executeRequests?.RecursiveCount());
 
             _allCompletedEvent.Wait();
-            Task[] running;
-            lock (_runningTasks)
-                running = _runningTasks.ToArray();
-            await Task.WhenAll(running);
+            await Task.WhenAll(RunningTasksSnapshot());
             lock (_runningTasks)
                 _runningTasks.Clear();
 
@@ -211,10 +208,7 @@ namespace CrmToOnline.OrganizationService
             _tracing.Trace("executeRequests", 5, TracingCategory.Parameters, Name, executeRequests);
             ExecuteBatch(executeRequests, null);
 
-            Task[] running;
-            lock (_runningTasks)
-                running = _runningTasks.ToArray();
-            Task.WaitAll(running);
+            Task.WaitAll(RunningTasksSnapshot());
             _tracing.Trace("End", 5, TracingCategory.Timing, Name);
 
 
@@ -353,6 +347,13 @@ namespace CrmToOnline.OrganizationService
         public async Task<bool> OnRetryExecution(IEnumerable<OrganizationRequest> requests, Exception ex, int errorCount)
         {
             return await (RetryExecution?.Invoke(this, new RetryBatchExecutionEventArgs(requests, ex, errorCount)) ?? Task.FromResult(false));
+        }
+
+        /// <summary>The running tasks, read under the lock that guards the list against the retries' threads.</summary>
+        private Task[] RunningTasksSnapshot()
+        {
+            lock (_runningTasks)
+                return _runningTasks.ToArray();
         }
 
     }
