@@ -362,8 +362,9 @@ namespace CrmToOnline.Connection
                     catch (Exception e)
                     {
                         // Should not happen at this stage.
-                        // If it happen however we log the exepction as it might occur in waves
+                        // If it happen however we log the exepction and pass it on, as the user's records would be missing
                         Tracing.Trace(e.Message, 1, TracingCategory.Error, userCorrelationId, e);
+                        throw;
                     }
                 }
             }

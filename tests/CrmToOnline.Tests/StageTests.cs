@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CrmToOnline.InformationEntities;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
 using Xunit;
 
 namespace CrmToOnline.Tests
@@ -68,6 +69,9 @@ namespace CrmToOnline.Tests
                 Assert.Equal((await Records(run.Source, "account")).Select(item => item.Id).OrderBy(id => id), (await Records(run.Target, "account")).Select(item => item.Id).OrderBy(id => id));
 
                 Assert.Contains(RecordMappingCollection.Mapping.ReadMapping(), mapping => mapping.SourceEntityName == "businessunit");
+                // a user's records that the organization refuses to return stop the retrieval, they are not left out
+                var refused = new QueryExpression("account") { Criteria = { Conditions = { new ConditionExpression("missing", "name", ConditionOperator.Null) } } };
+                await Assert.ThrowsAnyAsync<Exception>(() => run.Source.GetUserLevelEntity(refused, null, null));
             }
             // the run's counter is saved when it ends
             Assert.Equal(2, new Counter().GetCounter("new_project-new_project", CrmHerkunft.Source));
