@@ -213,11 +213,11 @@ namespace CrmToOnline.Processes
 				{
 					foreach (EntityReference reference in entityReferencesWaitingForRecordCreation)
 					{
-						CreateRequest newCreateRequest = new CreateRequest { Target = new Entity(recordType) };
+						UpdateRequest updateRequest = new UpdateRequest { Target = new Entity(recordType, createdTargetEntityReference.Id) };
 						string keyAttributeName = Cto.GetKeyAttribute(recordType);
-						newCreateRequest.Target[keyAttributeName] = sourceRecord[keyAttributeName];
-						newCreateRequest.Target[reference.GetAttributeName()] = createdTargetEntityReference;
-						requestList.Add(newCreateRequest);
+						updateRequest.Target[keyAttributeName] = sourceRecord[keyAttributeName];
+						updateRequest.Target[reference.GetAttributeName()] = createdTargetEntityReference;
+						requestList.Add(updateRequest);
 					}
 				}
 				if (assignRequestList.Any())
