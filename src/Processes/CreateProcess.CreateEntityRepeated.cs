@@ -1,4 +1,4 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.UserControls;
 using CrmToOnline.OrganizationService;
@@ -468,7 +468,7 @@ namespace CrmToOnline.Processes
 
                     newWorkflowAssociation.Attributes.Add("objectid", newWorkflowReference);
 
-                    var newComponentTypeReference = GetRequiredValue(sourceRecord.GetAttributeValue<string>("category")) as OptionSetValue;
+                    var newComponentTypeReference = GetRequiredValue(sourceRecord.GetAttributeValue<OptionSetValue>("category")) as OptionSetValue;
                     Tracing.Trace("newComponentTypeReference", 3, TracingCategory.Values, correlationIdRecord, newComponentTypeReference);
 
                     newWorkflowAssociation.Attributes.Add("componenttype", newComponentTypeReference);
