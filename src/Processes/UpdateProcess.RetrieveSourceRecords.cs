@@ -1,4 +1,4 @@
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.Connection;
 using CrmToOnline.InformationEntities;
 using CrmToOnline.OrganizationService;

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.IO;
 
 namespace CrmToOnline.UserControls

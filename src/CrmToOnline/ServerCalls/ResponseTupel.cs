@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using CrmToOnline.Config;
+using static CrmToOnline.Config;
 using CrmToOnline.InformationEntities;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
